@@ -1,0 +1,10 @@
+namespace RalvaRel.App.Services;
+
+/// <summary>
+/// Where a finished recording is published.
+/// </summary>
+public enum PublicationDestination
+{
+    RalvaRel,
+    YouTube
+}

@@ -1,0 +1,54 @@
+using RalvaRel.Core;
+
+namespace RalvaRel.App.Services;
+
+public enum PublicationDestination
+{
+    RalvaRel,
+    YouTube,
+    WebsiteAndYouTube
+}
+
+/// <summary>
+/// Privacy defaults to unlisted and MadeForKids to false when not given.
+/// </summary>
+public sealed record PublicationOptions(
+    PublicationDestination Destination,
+    string Title,
+    string Description,
+    string Privacy = "unlisted",
+    bool MadeForKids = false);
+
+public sealed record PublicationProgress(
+    string Stage,
+    double Percent,
+    string Detail,
+    string? LocalPath = null);
+
+/// <summary>
+/// Each upload result stays null when its destination was not part of the publication, so a
+/// website-only run leaves YouTube null.
+/// </summary>
+public sealed record PublicationPreparation(
+    string LocalPath,
+    WebsiteUploadResult? RalvaRel = null,
+    YouTubePublicationJob? YouTube = null);
+
+/// <summary>
+/// Carries the local path so the caller can still find the saved recording after preparation fails.
+/// </summary>
+public sealed class PublicationPreparationException : Exception
+{
+    public string LocalPath { get; }
+}
+
+public sealed record YouTubeChannel(string Id, string Title);
+
+public sealed record YouTubePublicationAccess(
+    bool Allowed,
+    bool Configured,
+    bool PaidPlan,
+    bool DesktopPublishing,
+    YouTubeChannel? Channel,
+    int MonthlyLimit,
+    bool DesktopPasswordlessApproval = false);

@@ -1,0 +1,27 @@
+using System;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace RalvaRel.App.Services;
+
+/// <summary>
+/// Immutable record with value equality; PollInterval units are not fixed here, so callers must
+/// agree on them.
+/// </summary>
+public sealed record DeviceAuthorization(
+    string RequestId,
+    string DeviceSecret,
+    string UserCode,
+    string VerificationUrl,
+    DateTimeOffset ExpiresAt,
+    int PollInterval,
+    string InstallationId);
+
+/// <summary>
+/// Raised when the user must sign in again.
+/// </summary>
+public sealed class AuthenticationRequiredException : Exception
+{
+    public AuthenticationRequiredException(string message) : base(message) { }
+}
