@@ -13,9 +13,9 @@ public sealed class VideoEditMetadata
     /// <summary>
     /// Never null after construction unless a deserialized file explicitly sets it to null.
     /// </summary>
-    public List<VideoEditMarker> Markers { get; init; } = new();
+    public List<VideoEditMarker> Markers { get; set; } = new();
 
-    public string Notes { get; init; } = string.Empty;
+    public string Notes { get; set; } = string.Empty;
 }
 
 public sealed record VideoEditMarker(long PositionMs, string Label);
