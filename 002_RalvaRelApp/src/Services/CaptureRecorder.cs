@@ -139,9 +139,9 @@ public sealed class CaptureRecorder : IAsyncDisposable
         {
             StopMicrophonePreviewCore();
             cancellationToken.ThrowIfCancellationRequested();
-            // The preview makes its own volume meter only when no engine exists. When an engine is
-            // present, it is created without one.
-            _microphonePreview = new(deviceId, volumePercent, suppressNoise, createOwnVolumeMeter: _engine is null);
+            // The preview starts its own libobs context only when no engine exists. When an engine
+            // is present, it joins the engine's context.
+            _microphonePreview = new(deviceId ?? "default", volumePercent, suppressNoise, ownsContext: _engine is null);
         }, cancellationToken);
     }
 
@@ -276,7 +276,7 @@ public sealed class CaptureRecorder : IAsyncDisposable
                     // When paused, the window keeps its original new-interval measurement and only
                     // adds the time the output ran while resumed, so that tail is not counted as
                     // unsaved content.
-                    actualSaveWindow.TrailingDuration = engine.RecordedDuration - requestedAt;
+                    actualSaveWindow = actualSaveWindow with { TrailingDuration = engine.RecordedDuration - requestedAt };
                     window = actualSaveWindow;
                 }
                 else

@@ -39,6 +39,7 @@ internal sealed class ObsReplayEngine : IDisposable
     private nint _output;
     private nint _outputSignals;
     private bool _obsStarted;
+    private bool _contextClaimed;
     private bool _started;
     private bool _expectedStop;
     private bool _disposed;
@@ -122,7 +123,7 @@ internal sealed class ObsReplayEngine : IDisposable
             if (_contextOwned)
                 throw new InvalidOperationException("Компонент записи RalvaRel уже используется другим экземпляром приложения.");
 
-            _contextOwned = true;
+            _contextOwned = _contextClaimed = true;
         }
 
         try
@@ -1071,8 +1072,8 @@ internal sealed class ObsReplayEngine : IDisposable
     {
         var target = resolution switch
         {
-            RecordingResolution.Standard720 => 720u,
-            RecordingResolution.Standard1080 => 1080u,
+            RecordingResolution.P720 => 720u,
+            RecordingResolution.P1080 => 1080u,
             _ => height,
         };
 
@@ -1178,12 +1179,12 @@ internal sealed class ObsReplayEngine : IDisposable
         }
 
         // If startup never completed, there is no graph to release and obs_shutdown must not run;
-        // only the context claim is returned.
+        // only a context claim this engine made is returned.
         if (!_obsStarted)
         {
             _nativeLog.Dispose();
             lock (ContextGate)
-                _contextOwned = false;
+                if (_contextClaimed) _contextOwned = false;
             return;
         }
 

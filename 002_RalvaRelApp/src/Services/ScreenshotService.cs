@@ -140,7 +140,7 @@ public static class ScreenshotService
         {
             cancellationToken.ThrowIfCancellationRequested();
             Directory.CreateDirectory(folder);
-            var png = quality == ScreenshotQuality.Png;
+            var png = quality == ScreenshotQuality.Original;
             var extension = png ? "png" : "jpg";
             // Milliseconds plus a GUID keep rapid captures from colliding.
             var name = $"Screenshot-{DateTime.Now:yyyyMMdd-HHmmss-fff}-{Guid.NewGuid():N}.{extension}";
@@ -160,7 +160,7 @@ public static class ScreenshotService
                 {
                     using var encoderParameters = new EncoderParameters(1);
                     encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality,
-                        quality == ScreenshotQuality.Small ? 75L : 90L);
+                        quality == ScreenshotQuality.Compressed ? 75L : 90L);
                     var jpeg = ImageCodecInfo.GetImageEncoders()
                         .First(codec => codec.MimeType == "image/jpeg");
                     bitmap.Save(partial, jpeg, encoderParameters);
