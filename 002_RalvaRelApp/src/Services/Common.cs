@@ -111,7 +111,7 @@ public sealed class BufferService : IDisposable
                     TimeSpan.FromMinutes(_settings.BufferMinutes),
                     maxBytes,
                     _protectedPaths,
-                    minimumSegments: 2);
+                    technicalSpareSegments: 2);
             }
 
             foreach (var segment in deletable)

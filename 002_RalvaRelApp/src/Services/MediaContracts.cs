@@ -18,3 +18,23 @@ public readonly record struct VideoFormatInfo(
 public readonly record struct VideoFrameMotionSample(
     int DecodedFrames,
     int ChangedFrames);
+
+public sealed record SavedReplay(string FilePath, TimeSpan Duration);
+
+/// <summary>
+/// A replay prepared for the editor; WorkingDirectory is the draft's own folder, removed with it.
+/// </summary>
+public sealed record ReplayDraft(string FilePath, string WorkingDirectory, TimeSpan Duration, TimeSpan RequestedDuration);
+
+/// <summary>
+/// One clip of the editor's timeline: a range of a source file of the given length.
+/// </summary>
+public sealed record VideoTimelineClip(string SourcePath, TimeSpan SourceDuration, RalvaRel.Core.Models.TimelineRange Range);
+
+public enum CaptureCue
+{
+    VideoStarted,
+    VideoPaused,
+    VideoSaved,
+    ScreenshotSaved
+}
