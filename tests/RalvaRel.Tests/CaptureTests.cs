@@ -89,6 +89,26 @@ public sealed class CaptureTests : IDisposable
     }
 
     [Fact]
+    public void RuntimeCheckNamesTheFirstMissingPiece()
+    {
+        foreach (var file in new[] { "obs.dll", "libobs-d3d11.dll", "obs-plugins/64bit/win-capture.dll", "obs-plugins/64bit/win-wasapi.dll",
+                     "obs-plugins/64bit/obs-ffmpeg.dll", "obs-plugins/64bit/obs-filters.dll", "obs-plugins/64bit/image-source.dll" })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_folder, file))!);
+            File.WriteAllBytes(Path.Combine(_folder, file), []);
+        }
+        foreach (var directory in new[] { "data/libobs", "data/obs-plugins/win-capture", "data/obs-plugins/image-source", "data/obs-plugins/obs-filters" })
+            Directory.CreateDirectory(Path.Combine(_folder, directory));
+        Assert.True(CaptureRecorder.RuntimeIsPresent(_folder, out var missing));
+        Assert.Empty(missing);
+
+        File.Delete(Path.Combine(_folder, "obs-plugins/64bit/obs-ffmpeg.dll"));
+        Directory.Delete(Path.Combine(_folder, "data/libobs"));
+        Assert.False(CaptureRecorder.RuntimeIsPresent(_folder, out missing));
+        Assert.Equal("obs-plugins/64bit/obs-ffmpeg.dll", missing);
+    }
+
+    [Fact]
     public void DraftStoreKeepsOneNotePerSetOfScreenshots()
     {
         var store = new ScreenshotDraftStore(_folder);
