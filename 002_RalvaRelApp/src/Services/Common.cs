@@ -12,11 +12,6 @@ using Velopack.Sources;
 
 namespace RalvaRel.App.Services;
 
-public sealed class RalvaRelApiException(HttpStatusCode statusCode, string message) : Exception(message)
-{
-    public HttpStatusCode StatusCode { get; } = statusCode;
-}
-
 public static class AutostartService
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";

@@ -27,7 +27,7 @@ public sealed class DiskService(AuthenticationService authentication)
 
     public async Task<DiskEntry[]> ListAsync(string prefix, CancellationToken token)
     {
-        DiskPath.Validate(prefix, requireFolder: true);
+        DiskPath.Validate(prefix, folder: true);
         var response = await SendAsync<EntriesResponse>(() =>
             new HttpRequestMessage(HttpMethod.Get, "api/v1/disk/entries?prefix=" + Uri.EscapeDataString(prefix)), token);
         foreach (var entry in response.Entries)
@@ -43,7 +43,7 @@ public sealed class DiskService(AuthenticationService authentication)
 
     public Task<object> CreateFolderAsync(string prefix, string name, CancellationToken token)
     {
-        DiskPath.Validate(prefix, requireFolder: true);
+        DiskPath.Validate(prefix, folder: true);
         DiskPath.Name(name);
         return SendAsync<object>(() => new HttpRequestMessage(HttpMethod.Post, "api/v1/disk/folder")
         {
@@ -68,7 +68,7 @@ public sealed class DiskService(AuthenticationService authentication)
         IProgress<DiskProgress> progress,
         CancellationToken token)
     {
-        DiskPath.Validate(prefix, requireFolder: true);
+        DiskPath.Validate(prefix, folder: true);
         var name = DiskPath.Name(Path.GetFileName(file));
         await using var source = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, true);
         var size = source.Length;

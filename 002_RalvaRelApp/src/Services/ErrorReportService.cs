@@ -153,6 +153,8 @@ internal static class ErrorReportService
                             Json);
                         if (report is not null)
                             reports.Add(report);
+                        else
+                            File.Delete(path);
                     }
                     catch (JsonException)
                     {
@@ -161,7 +163,7 @@ internal static class ErrorReportService
                         File.Delete(path);
                     }
                 }
-                // Every file in this batch was corrupt and deleted, so the next batch is read at
+                // Every file in this batch was corrupt or empty and deleted, so the next batch is read at
                 // once.
                 if (reports.Count == 0) continue;
                 var proof = InstallationIdentityVault.LoadOrCreate()
@@ -173,7 +175,7 @@ internal static class ErrorReportService
                 // On a failed status the batch stays on disk and the loop stops; the minute timer
                 // or the next report retries it.
                 if (!response.IsSuccessStatusCode) return;
-                // Deletes the files of the whole batch, including any that deserialized to null.
+                // Deletes the files of the whole batch; empty ones were already deleted above.
                 foreach (var path in paths)
                     File.Delete(path);
             }

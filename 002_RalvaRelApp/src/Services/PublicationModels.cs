@@ -2,6 +2,9 @@ using RalvaRel.Core;
 
 namespace RalvaRel.App.Services;
 
+/// <summary>
+/// Where a finished recording is published.
+/// </summary>
 public enum PublicationDestination
 {
     RalvaRel,
@@ -39,6 +42,8 @@ public sealed record PublicationPreparation(
 /// </summary>
 public sealed class PublicationPreparationException : Exception
 {
+    public PublicationPreparationException(string localPath, Exception inner) : base(inner.Message, inner) => LocalPath = localPath;
+
     public string LocalPath { get; }
 }
 
@@ -52,3 +57,21 @@ public sealed record YouTubePublicationAccess(
     YouTubeChannel? Channel,
     int MonthlyLimit,
     bool DesktopPasswordlessApproval = false);
+
+/// <summary>
+/// A server-side YouTube upload of a cloud video. Status is pending (awaiting approval), queued,
+/// uploading, completed, failed or cancelled; ErrorCode says why a job failed.
+/// </summary>
+public sealed record YouTubePublicationJob(
+    string Id,
+    string Status,
+    YouTubeChannel Channel,
+    string Title,
+    string Description,
+    string Privacy,
+    string? ActualPrivacy,
+    bool MadeForKids,
+    long Size,
+    long UploadedBytes,
+    string? YoutubeUrl,
+    string? ErrorCode);

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json.Serialization;
-using RalvaRel.Core.Contracts;
 using RalvaRel.App.Infrastructure;
 
 namespace RalvaRel.App.Services;

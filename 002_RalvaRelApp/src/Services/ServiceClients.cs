@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -24,4 +25,9 @@ public sealed record DeviceAuthorization(
 public sealed class AuthenticationRequiredException : Exception
 {
     public AuthenticationRequiredException(string message) : base(message) { }
+}
+
+public sealed class RalvaRelApiException(HttpStatusCode statusCode, string message) : Exception(message)
+{
+    public HttpStatusCode StatusCode { get; } = statusCode;
 }

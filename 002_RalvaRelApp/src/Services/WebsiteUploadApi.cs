@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using RalvaRel.Core.Gateway;
 
 namespace RalvaRel.App.Services;
 
@@ -12,6 +11,10 @@ public sealed record WebsiteUploadProgress(
     int Percent,
     string Detail);
 
-public sealed record WebsiteUploadResult(string Token, string Url);
+/// <summary>
+/// WebsiteBaseUrl is the site that took the upload (main or mirror); IsPublic stays null when the
+/// site did not say.
+/// </summary>
+public sealed record WebsiteUploadResult(string Token, string Url, string WebsiteBaseUrl, bool? IsPublic);
 
 public sealed record WebsiteTimecode(int PositionMs, string Label);

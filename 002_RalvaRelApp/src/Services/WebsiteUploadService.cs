@@ -63,11 +63,11 @@ public sealed class WebsiteUploadService
         {
             Report(0, "Готовим публикацию на YouTube");
             var access = await _authentication.CreateYouTubePublicationAsync(cancellationToken, _uploadApiBaseUrl);
-            if (!access.CanPublish)
+            if (!access.Allowed)
             {
                 throw new RalvaRelApiException(
-                    "Подписка RalvaRel\u00A0 + YouTube дарит стоимость Wi‑Fi, LTE или 5G интернета для одного видео — каждый месяц. Во всех тарифах, которые это включают, достаточно, чтобы опубликовать одно видео после регистрации. Замена с поработает после смены устройства. Повышение тарифа со снятием файла не удаляет.",
-                    HttpStatusCode.PaymentRequired);
+                    HttpStatusCode.PaymentRequired,
+                    "Подписка RalvaRel\u00A0 + YouTube дарит стоимость Wi‑Fi, LTE или 5G интернета для одного видео — каждый месяц. Во всех тарифах, которые это включают, достаточно, чтобы опубликовать одно видео после регистрации. Замена с поработает после смены устройства. Повышение тарифа со снятием файла не удаляет.");
             }
             await CallApiAsync(
                 (baseUrl, token) => _authentication.RefreshSubscriptionAsync(token, baseUrl),
@@ -87,7 +87,7 @@ public sealed class WebsiteUploadService
                             mimeType = "video/mp4",
                             sizeBytes = file.Length,
                             durationSeconds = Math.Max(0.001, duration.TotalSeconds),
-                            reportType = reportType == WebsiteReportType.ShopRobbery ? "game" : "forum"
+                            reportType = reportType == WebsiteReportType.InGame ? "game" : "forum"
                         }),
                         token,
                         baseUrl);

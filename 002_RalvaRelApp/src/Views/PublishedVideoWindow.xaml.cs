@@ -51,7 +51,7 @@ public partial class PublishedVideoWindow : Window
         // Token must not be read afterwards.
         Closed += (_, _) => { _closed = true; _youTubeLifetime.Cancel(); _youTubeLifetime.Dispose(); };
         LinkText.Text = videoUrl;
-        PublicationTypeText.Text = reportType == WebsiteReportType.ReportTicket
+        PublicationTypeText.Text = reportType == WebsiteReportType.InGame
             ? "РЕПОРТ-ТИКЕТ · ДО 1 МИНУТЫ"
             : "ЖАЛОБА НА ФОРУМ · ДО 90 МИНУТ";
     }
