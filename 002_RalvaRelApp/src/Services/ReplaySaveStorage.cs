@@ -110,6 +110,6 @@ public static class ReplaySaveStorage
 
     private static string FormatBytes(long bytes)
         => bytes >= 1L << 30
-            ? (bytes / (double)(1L << 30)).ToString("0.0", CultureInfo.GetCultureInfo("ru-RU")) + " ГБ"
+            ? (bytes / (double)(1L << 30)).ToString("0.0", CultureInfo.InvariantCulture).Replace('.', ',') + " ГБ"
             : Math.Max(0, bytes >> 20).ToString(CultureInfo.InvariantCulture) + " МБ";
 }
