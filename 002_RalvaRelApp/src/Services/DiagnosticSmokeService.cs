@@ -45,7 +45,7 @@ public static class DiagnosticSmokeService
                 {
                     // Each preview is stopped before the next one starts, so only one preview
                     // source exists at a time.
-                    await recorder.StartMicrophonePreviewAsync(device.Id, suppressNoise: suppressNoise);
+                    await recorder.StartMicrophonePreviewAsync(device.Id, settings.MicrophoneVolumePercent, suppressNoise: suppressNoise);
                     // Gives the preview 700 ms to report a level before it is read.
                     await Task.Delay(700);
                     report.AppendLine($"Preview started with RNNoise={suppressNoise}; level={recorder.MicrophonePreviewLevel:0.00}");
@@ -202,7 +202,7 @@ public static class DiagnosticSmokeService
                 SeparateAudioTracks = true,
                 MicrophoneAudioRoutes = [new MicrophoneAudioRoute { DeviceId = "default", Name = "Микрофон по умолчанию", TrackMask = 2, VolumePercent = 75 }],
                 BufferMinutes = 5,
-                Quality = RecordingQuality.Low,
+                Quality = RecordingQuality.Economy,
                 MaxBufferGigabytes = 1,
                 ApplicationAudioRoutes = [new ApplicationAudioRoute { WindowTitle = "Unavailable test window", WindowClass = "TestClass", Executable = "ralvarel-smoke-placeholder.exe", TrackMask = 4, VolumePercent = 120 }]
             };
@@ -413,7 +413,7 @@ public static class DiagnosticSmokeService
                 CaptureMicrophone = true,
                 SuppressMicrophoneNoise = true,
                 BufferMinutes = 5,
-                Quality = RecordingQuality.Low,
+                Quality = RecordingQuality.Economy,
                 MaxBufferGigabytes = 1
             };
             await recorder.StartAsync(settings);
@@ -495,7 +495,7 @@ public static class DiagnosticSmokeService
                 SaveFolder = library,
                 MonitorDeviceName = monitor.DeviceName,
                 BufferMinutes = 5,
-                Quality = RecordingQuality.Low,
+                Quality = RecordingQuality.Economy,
                 Resolution = RecordingResolution.P720,
                 FramesPerSecond = 60,
                 CaptureSystemAudio = false,
