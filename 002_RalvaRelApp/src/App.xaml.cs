@@ -186,7 +186,7 @@ public partial class App : Application
             if (!isSignedIn && !settings.SkipSignInOnStartup)
             {
                 startup.Hide();
-                var authentication = new AuthWindow(_authentication, firstLaunch: false, allowDeferredSignIn: true) { Owner = startup };
+                var authentication = new AuthWindow(_authentication, tryRestoreOnOpen: false, allowSkipSignIn: true) { Owner = startup };
                 var signedIn = authentication.ShowDialog();
                 // Continue only after a successful sign-in or an explicit deferral. Closing the
                 // dialog any other way exits.

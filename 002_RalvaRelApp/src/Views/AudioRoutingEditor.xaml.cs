@@ -118,7 +118,7 @@ public partial class AudioRoutingEditor
         TrackCountText.Text = $"{_tracks.Count} из 6";
         NewTrackButton.IsEnabled = NextFreeTrack > 0;
         NewTrackButton.ToolTip = NextFreeTrack == 0 ? "Максимум 6 дорожек. Удалите ненужную, чтобы создать новую." : "Создать дорожку";
-        // Always six cards. A number with no definition gets a null Track, which the template
+        // Always six cards. A number with no definition gets a null Definition, which the template
         // shows as a "create track" button.
         AudioTracksList.ItemsSource = Enumerable.Range(1, 6).Select(number =>
         {

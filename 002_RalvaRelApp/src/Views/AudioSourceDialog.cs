@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 
@@ -44,6 +45,99 @@ internal sealed class AudioSourceDialog : AudioSettingsDialog
     /// </summary>
     internal int TargetTrackNumber =>
         _fixedNumber ?? ((_target?.SelectedItem as TrackTarget)?.Number ?? 1);
+
+    /// <summary>
+    /// With a number the source goes to that track; without one the dialog offers the existing
+    /// tracks and the next free one.
+    /// </summary>
+    internal AudioSourceDialog(IReadOnlyList<AudioRoutingSource> existing, IReadOnlyList<AudioTrackDefinition> tracks,
+        int? number, string? name, int nextFreeTrack, Func<object, AudioRoutingSource> wrap, RoutedEventHandler preview,
+        Func<Task>? stopPreview, Func<double>? previewLevel)
+        : base(name is null ? "Добавить источник" : $"Источник для «{name}»", "Добавить")
+    {
+        _existing = existing;
+        _wrap = wrap;
+        _listApplications = AudioApplicationWindow.List;
+        _listMicrophones = AudioEndpointService.ListCaptureDevices;
+        _preview = preview;
+        _stopPreview = stopPreview!;
+        _previewLevel = previewLevel!;
+        _fixedNumber = number;
+
+        StackPanel kinds = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 14) };
+        RadioButton application = new() { Content = "Приложение", GroupName = "kind", IsChecked = true, Foreground = Brush("#F0F3EE"), Margin = new Thickness(0, 0, 18, 0) };
+        RadioButton microphone = new() { Content = "Микрофон", GroupName = "kind", Foreground = Brush("#F0F3EE") };
+        kinds.Children.Add(application);
+        kinds.Children.Add(microphone);
+        Body.Children.Add(kinds);
+
+        _applicationPanel = new StackPanel();
+        _applicationPanel.Children.Add(Text("Приложения со звуком", 14, true));
+        _search = Input(string.Empty);
+        AutomationProperties.SetName(_search, "Поиск приложения");
+        _applicationPanel.Children.Add(_search);
+        _applications = new ListBox
+        {
+            Height = 200,
+            DisplayMemberPath = nameof(AudioApplicationWindow.DisplayName),
+            Background = Brush("#101411"),
+            Foreground = Brush("#F0F3EE"),
+            BorderBrush = Brush("#343D38")
+        };
+        _applicationPanel.Children.Add(_applications);
+        _empty = Text("Нет приложений со звуком. Включите звук в приложении и откройте это окно снова.", 13, true);
+        _applicationPanel.Children.Add(_empty);
+        Body.Children.Add(_applicationPanel);
+
+        _microphonePanel = new StackPanel();
+        _microphonePanel.Children.Add(Text("Микрофон", 14, true));
+        _microphones = new ComboBox { DisplayMemberPath = nameof(AudioEndpoint.Name), Margin = new Thickness(0, 6, 0, 0) };
+        _microphonePanel.Children.Add(_microphones);
+        Body.Children.Add(_microphonePanel);
+
+        TextBlock volumeText = Text("Громкость: 100%", 14, true);
+        volumeText.Margin = new Thickness(0, 14, 0, 4);
+        Body.Children.Add(volumeText);
+        _volume = new Slider { Minimum = 0, Maximum = 200, Value = 100, TickFrequency = 5, IsSnapToTickEnabled = true };
+        _volume.ValueChanged += (_, _) => volumeText.Text = $"Громкость: {_volume.Value:0}%";
+        Body.Children.Add(_volume);
+        _listen = MakeButton("Прослушать", Preview);
+        _listen.HorizontalAlignment = HorizontalAlignment.Left;
+        _listen.Margin = new Thickness(0, 10, 0, 0);
+        Body.Children.Add(_listen);
+        _level = new ProgressBar { Height = 6, Minimum = 0, Maximum = 100, Margin = new Thickness(0, 8, 0, 0) };
+        Body.Children.Add(_level);
+
+        var targets = tracks.Select(track => new TrackTarget(track.Number, $"{track.Number}. {track.Name}")).ToList();
+        if (nextFreeTrack > 0) targets.Add(new TrackTarget(nextFreeTrack, $"Новая дорожка {nextFreeTrack}"));
+        _target = new ComboBox { ItemsSource = targets, DisplayMemberPath = nameof(TrackTarget.Label), SelectedIndex = 0, Margin = new Thickness(0, 6, 0, 0) };
+        if (number is null)
+        {
+            TextBlock targetLabel = Text("Дорожка", 14, true);
+            targetLabel.Margin = new Thickness(0, 14, 0, 0);
+            Body.Children.Add(targetLabel);
+            Body.Children.Add(_target);
+        }
+        _error = Text(string.Empty, 13);
+        _error.Foreground = Brush("#F0A49D");
+        _error.Margin = new Thickness(0, 10, 0, 0);
+        Body.Children.Add(_error);
+
+        _meter = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background, Dispatcher)
+        {
+            Interval = TimeSpan.FromMilliseconds(80)
+        };
+        _meter.Tick += OnMeterTick;
+        application.Checked += OnApplicationKindChecked;
+        microphone.Checked += OnMicrophoneKindChecked;
+        _applications.SelectionChanged += OnApplicationSelectionChanged;
+        _microphones.SelectionChanged += OnMicrophoneSelectionChanged;
+        _search.TextChanged += OnSearchTextChanged;
+        _volume.ValueChanged += OnVolumeChanged;
+        RefreshApplications();
+        RefreshMicrophones();
+        SwitchKind(false);
+    }
 
     /// <summary>
     /// The microphone preview is stopped before the kind flag changes, so it never keeps playing

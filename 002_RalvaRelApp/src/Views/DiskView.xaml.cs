@@ -153,14 +153,14 @@ public partial class DiskView : UserControl
         {
             // 401 and 403 revoke access in place and raise AccessLost rather than showing a
             // message, so the host can re-authenticate.
-            if (error.StatusCode is 401 or 403)
+            if ((int)error.StatusCode is 401 or 403)
             {
                 SetAccess(false);
                 AccessLost?.Invoke(this, EventArgs.Empty);
             }
             else
             {
-                var message = error.StatusCode switch
+                var message = (int)error.StatusCode switch
                 {
                     400 or 422 => "Проверьте имя файла или папки.",
                     404 => "Файл или действие недоступны. Обновите список и повторите попытку.",

@@ -104,7 +104,7 @@ public partial class SettingsView : UserControl
         BufferBox.SelectedIndex = Array.IndexOf(new[] { 5, 15, 30, 45, 60 }, _working.BufferMinutes);
         QualityBox.ItemsSource = new[]
         {
-            new Choice<RecordingQuality>("Экономное", RecordingQuality.Light),
+            new Choice<RecordingQuality>("Экономное", RecordingQuality.Economy),
             new Choice<RecordingQuality>("Стандартное", RecordingQuality.Standard),
             new Choice<RecordingQuality>("Высокое", RecordingQuality.High)
         };
@@ -114,7 +114,7 @@ public partial class SettingsView : UserControl
         {
             new Choice<RecordingResolution>("720p", RecordingResolution.P720),
             new Choice<RecordingResolution>("1080p", RecordingResolution.P1080),
-            new Choice<RecordingResolution>("Исходное", RecordingResolution.Native)
+            new Choice<RecordingResolution>("Исходное", RecordingResolution.Source)
         };
         ResolutionBox.SelectedValuePath = nameof(Choice<RecordingResolution>.Value);
         ResolutionBox.SelectedValue = _working.Resolution;
@@ -130,9 +130,9 @@ public partial class SettingsView : UserControl
         ScreenshotHotkeyCaptureBox.Content = _capturedScreenshotHotkey;
         ScreenshotQualityBox.ItemsSource = new[]
         {
-            new Choice<ScreenshotQuality>("Сжатое", ScreenshotQuality.Compact),
-            new Choice<ScreenshotQuality>("Нормальное", ScreenshotQuality.Standard),
-            new Choice<ScreenshotQuality>("Исходник", ScreenshotQuality.Source)
+            new Choice<ScreenshotQuality>("Сжатое", ScreenshotQuality.Compressed),
+            new Choice<ScreenshotQuality>("Нормальное", ScreenshotQuality.Normal),
+            new Choice<ScreenshotQuality>("Исходник", ScreenshotQuality.Original)
         };
         ScreenshotQualityBox.SelectedValue = _working.ScreenshotQuality;
         SystemAudioCheck.IsChecked = _working.CaptureSystemAudio;
@@ -152,8 +152,8 @@ public partial class SettingsView : UserControl
         OverlayEnabledCheck.IsChecked = _working.OverlayEnabled;
         OverlayModeBox.ItemsSource = new[]
         {
-            new Choice<OverlayDisplayMode>("Прогресс буфера", OverlayDisplayMode.BufferProgress),
-            new Choice<OverlayDisplayMode>("Время буфера", OverlayDisplayMode.BufferTime)
+            new Choice<OverlayDisplayMode>("Прогресс буфера", OverlayDisplayMode.ProgressPercent),
+            new Choice<OverlayDisplayMode>("Время буфера", OverlayDisplayMode.TimeRemaining)
         };
         OverlayModeBox.SelectedValuePath = nameof(Choice<OverlayDisplayMode>.Value);
         OverlayModeBox.SelectedValue = _working.OverlayMode;
@@ -732,7 +732,7 @@ public partial class SettingsView : UserControl
         double screenWidth = Math.Max(1.0, SystemParameters.VirtualScreenWidth);
         double screenHeight = Math.Max(1.0, SystemParameters.VirtualScreenHeight);
         double scale = Math.Clamp(OverlayScaleSlider?.Value ?? _working.OverlayScale, 0.6, 2.0);
-        bool timeMode = OverlayModeBox?.SelectedValue is OverlayDisplayMode mode && mode == OverlayDisplayMode.BufferTime;
+        bool timeMode = OverlayModeBox?.SelectedValue is OverlayDisplayMode mode && mode == OverlayDisplayMode.TimeRemaining;
         // When no real size is known, the default overlay size for the mode is used, times the
         // scale. For example, progress mode at 1.5 gives 466.5×129.
         overlayWidth = overlayWidth > 0 ? overlayWidth : (timeMode ? 267.0 : 311.0) * scale;
@@ -1060,8 +1060,8 @@ public partial class SettingsView : UserControl
     /// owned by this view, which disposes it on unload. Callers check both fields before stopping,
     /// so merely stopping never creates a recorder.
     /// </summary>
-    private CaptureRecorder PreviewRecorder => _sharedRecorder ?? _ownedPreviewRecorder
-        ??= new CaptureRecorder(null, false);
+    private CaptureRecorder PreviewRecorder => _sharedRecorder ?? (_ownedPreviewRecorder
+        ??= new CaptureRecorder(null, false));
 
     public Task StopMicrophonePreviewAsync() => SetMicrophonePreviewAsync(null);
 
@@ -1215,7 +1215,7 @@ public partial class SettingsView : UserControl
         if (QualityBox is null) return;
         if (LowResourceModeCheck.IsChecked == true)
         {
-            QualityBox.SelectedValue = RecordingQuality.Light;
+            QualityBox.SelectedValue = RecordingQuality.Economy;
             ResolutionBox.SelectedValue = RecordingResolution.P720;
             FpsBox.SelectedIndex = 0;
         }
@@ -1275,7 +1275,7 @@ public partial class SettingsView : UserControl
         if (OverlayModeBox is null || OverlayScaleSlider is null) return;
         var mode = OverlayModeBox.SelectedValue is OverlayDisplayMode overlayMode
             ? overlayMode
-            : OverlayDisplayMode.BufferProgress;
+            : OverlayDisplayMode.ProgressPercent;
         if (_placementOverlay is not null)
         {
             _placementOverlay.UpdatePlacementAppearance(mode, OverlayScaleSlider.Value);
@@ -1357,7 +1357,7 @@ public partial class SettingsView : UserControl
             draft.ScreenshotFolder = screenshotFolder;
         }
         draft.ScreenshotQuality = ScreenshotQualityBox.SelectedValue is ScreenshotQuality screenshotQuality
-            ? screenshotQuality : ScreenshotQuality.Standard;
+            ? screenshotQuality : ScreenshotQuality.Normal;
         if (MonitorBox.SelectedItem is MonitorInfo monitor)
             draft.MonitorDeviceName = monitor.DeviceName;
         else if (validate)
@@ -1396,7 +1396,7 @@ public partial class SettingsView : UserControl
         draft.OverlayEnabled = OverlayEnabledCheck.IsChecked == true;
         draft.OverlayMode = OverlayModeBox.SelectedValue is OverlayDisplayMode overlayMode
             ? overlayMode
-            : OverlayDisplayMode.BufferProgress;
+            : OverlayDisplayMode.ProgressPercent;
         draft.OverlayScale = OverlayScaleSlider.Value;
         draft.IsConfigured = true;
         return draft;

@@ -77,6 +77,26 @@ public partial class TimersView : UserControl
         else Dispatcher.BeginInvoke(RefreshRows);
     }
 
+    /// <summary>
+    /// Rebuilds both lists: running timers, soonest end first, and the stopped ones that wait for
+    /// another start. A timer whose sound is gone shows "Звук недоступен".
+    /// </summary>
+    private void RefreshRows()
+    {
+        _runningRows.Clear();
+        _savedRows.Clear();
+        TimerBody.IsEnabled = _timers != null;
+        if (_timers != null && _soundLibrary != null)
+        {
+            foreach (var timer in _timers.Timers.Where(item => item.EndsAtUtc != null).OrderBy(item => item.EndsAtUtc))
+                _runningRows.Add(new TimerRow(timer.Id, timer.Name, _soundLibrary.DisplayName(timer.SoundId), Format(_timers.Remaining(timer)), true));
+            foreach (var timer in _timers.Timers.Where(item => item.EndsAtUtc == null))
+                _savedRows.Add(new TimerRow(timer.Id, timer.Name, _soundLibrary.DisplayName(timer.SoundId), Format(_timers.Remaining(timer)), false));
+        }
+        RunningSection.Visibility = _runningRows.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        NoSavedTimers.Visibility = _savedRows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
     private void ReloadSounds(string? preferredId = null)
     {
         if (_soundLibrary == null) return;
@@ -273,7 +293,7 @@ public partial class TimersView : UserControl
                 _timers.Create(TimerNameBox.Text, duration, sound, true);
             ResetForm();
         }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
         {
             ErrorReportService.Report("view-timers", error);
             MessageBox.Show(Window.GetWindow(this), error.Message, "Не удалось сохранить таймер", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -349,7 +369,10 @@ public partial class TimersView : UserControl
     private void DeleteTimer(object sender, RoutedEventArgs e)
     {
         if (_timers == null || sender is not MenuItem { Tag: Guid id }) return;
-        if (MessageBox.Show(Window.GetWindow(this), "Таймер будет удален из списка.", "Удалить таймер?", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
+        var timer = _timers.Timers.FirstOrDefault(item => item.Id == id);
+        if (timer == null) return;
+        var window = new DeleteTimerWindow(timer.Name, timer.EndsAtUtc != null) { Owner = Window.GetWindow(this) };
+        if (window.ShowDialog() != true) return;
         try { _timers.Delete(id); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException)
         {

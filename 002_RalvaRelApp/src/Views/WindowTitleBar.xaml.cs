@@ -75,13 +75,16 @@ public partial class WindowTitleBar : UserControl
         if (_window.WindowState == WindowState.Maximized)
         {
             var cursor = e.GetPosition(_window);
+            // Left and Top are screen DIPs, so the cursor is taken to the screen first; on a second
+            // monitor the window's own coordinates differ from them.
+            var screen = PresentationSource.FromVisual(_window)?.CompositionTarget?.TransformFromDevice.Transform(_window.PointToScreen(cursor)) ?? cursor;
             // Math.Max guards against a zero width before layout. With a 1920 px window, cursor X
             // 960 and restored width 800, relative is 0.5 and Left becomes 560.
             var relative = cursor.X / Math.Max(1, _window.ActualWidth);
             var restoredWidth = _window.RestoreBounds.Width;
             _window.WindowState = WindowState.Normal;
-            _window.Left = Math.Max(0, cursor.X - restoredWidth * relative);
-            _window.Top = 0;
+            _window.Left = screen.X - restoredWidth * relative;
+            _window.Top = screen.Y - cursor.Y;
         }
 
         try
