@@ -12,11 +12,6 @@ using Velopack.Sources;
 
 namespace RalvaRel.App.Services;
 
-public sealed class RalvaRelApiException(HttpStatusCode statusCode, string message) : Exception(message)
-{
-    public HttpStatusCode StatusCode { get; } = statusCode;
-}
-
 public static class AutostartService
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
@@ -111,7 +106,7 @@ public sealed class BufferService : IDisposable
                     TimeSpan.FromMinutes(_settings.BufferMinutes),
                     maxBytes,
                     _protectedPaths,
-                    minimumSegments: 2);
+                    technicalSpareSegments: 2);
             }
 
             foreach (var segment in deletable)
