@@ -45,8 +45,8 @@ public sealed class AuthenticationService : IDisposable
     public event EventHandler<bool>? AuthenticationStateChanged;
 
     /// <summary>
-    /// Signs in with the session saved by an earlier run. An unreachable site leaves the saved
-    /// session for the next try; a refused one deletes it.
+    /// Signs in with the session saved by an earlier run. A site that cannot answer leaves the
+    /// saved session for the next try; a refused one deletes it.
     /// </summary>
     public async Task<bool> TryRestoreAsync(CancellationToken cancellationToken)
     {
@@ -56,7 +56,7 @@ public sealed class AuthenticationService : IDisposable
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { return false; }
         if (stored?.RefreshToken is null || stored.User is null) return false;
         try { return await RefreshAccessTokenAsync(stored, cancellationToken); }
-        catch (HttpRequestException) { return false; }
+        catch (Exception exception) when (exception is HttpRequestException or RalvaRelApiException or JsonException) { return false; }
     }
 
     public async Task<DeviceAuthorization> BeginDeviceAuthorizationAsync(CancellationToken cancellationToken)
