@@ -98,6 +98,7 @@ public partial class AuthWindow
             StatusText.Text = ex is HttpRequestException or TaskCanceledException
                 ? "Приложение не смогло связаться с RalvaRel через доступные адреса. Проверьте доступ RalvaRel.exe через VPN или брандмауэр."
                 : ex.Message;
+            WaitingProgress.Visibility = Visibility.Collapsed;
             OpenSiteButton.Content = "Повторить";
             OpenSiteButton.IsEnabled = true;
             _authorization = null;
