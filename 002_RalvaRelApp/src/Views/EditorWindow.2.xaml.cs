@@ -3,13 +3,13 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using RalvaRel.App.Infrastructure;
 using RalvaRel.App.Services;
-using RalvaRel.App.Services.Editor;
 using RalvaRel.Core.Models;
 using RalvaRel.Core.Services;
 using WpfMediaElement = System.Windows.Controls.MediaElement;
@@ -58,6 +58,28 @@ public partial class EditorWindow
         var usableWidth = Math.Max(1, slider.ActualWidth - thumbPadding * 2);
         var ratio = Math.Clamp((pointerX - thumbPadding) / usableWidth, 0, 1);
         slider.Value = slider.Minimum + (slider.Maximum - slider.Minimum) * ratio;
+    }
+
+    private double PlaybackVolume => VolumeSlider.Value;
+
+    private void VolumeSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        // Events raised during initialisation come before the players are paired. A slot still
+        // opening stays muted; ActivatePreview gives it the volume once it is shown.
+        if (!_ready) return;
+        if (_activePreview.Ready) _activePreview.SetVolume(PlaybackVolume);
+        MuteButton.Content = PlaybackVolume > 0 ? "🔊" : "🔇";
+    }
+
+    private void ToggleMute(object sender, RoutedEventArgs e)
+    {
+        // Unmuting restores the level saved by the last mute, 80% before any mute.
+        if (VolumeSlider.Value > 0)
+        {
+            _volumeBeforeMute = VolumeSlider.Value;
+            VolumeSlider.Value = 0;
+        }
+        else VolumeSlider.Value = _volumeBeforeMute;
     }
 
     private void PreviewZoomIn(object sender, RoutedEventArgs e) => SetPreviewZoom(_previewZoom + .25);
@@ -221,6 +243,14 @@ public partial class EditorWindow
 
     private void SeekRelative(int direction) => SeekTimeline(_timelinePosition + TimeSpan.FromTicks(AdaptiveSeekStep.Ticks * direction));
 
+    /// <summary>
+    /// The step chosen in SeekStepBox; 5 seconds while nothing is selected.
+    /// </summary>
+    private TimeSpan AdaptiveSeekStep => TimeSpan.FromSeconds(
+        SeekStepBox.SelectedIndex >= 0 ? SeekStepSeconds[SeekStepBox.SelectedIndex] : 5);
+
+    private void SeekStepChanged(object sender, SelectionChangedEventArgs e) => UpdateSeekButtonLabels();
+
     private void SeekTimeline(TimeSpan requested)
     {
         var total = TotalDuration;
@@ -291,6 +321,61 @@ public partial class EditorWindow
         // slot is overwritten.
         var target = _activePreview.SourcePath is null ? _activePreview : _standbyPreview;
         LoadPreview(target, clipIndex, fullPath, sourcePosition, play, true);
+    }
+
+    private async void BeginPreviewPreparation(string sourcePath)
+    {
+        var fullPath = Path.GetFullPath(sourcePath);
+        if (_previewPreparationTasks.ContainsKey(fullPath)) return;
+        _previewPreparationErrors.Remove(fullPath);
+        // The task is registered before its first await, so OpenTimelineClip sees the source as
+        // preparing at once. The gate runs one preparation at a time, as the processing gate
+        // below it runs one FFmpeg process.
+        var preparation = PreparePreviewSourceAsync(fullPath);
+        _previewPreparationTasks[fullPath] = preparation;
+        ApplyVisuals();
+        try
+        {
+            await preparation;
+        }
+        catch (Exception exception)
+        {
+            if (_closing) return;
+            _previewPreparationErrors[fullPath] = exception.Message;
+        }
+        finally
+        {
+            _previewPreparationTasks.Remove(fullPath);
+        }
+        if (_closing) return;
+        ApplyVisuals();
+        // The clip under the playhead is reopened if it waits for this source, which replaces the
+        // status overlay with the clip or with the failure and its retry button.
+        if (_rows.Count > 0 &&
+            string.Equals(Path.GetFullPath(_rows[LocatePosition(_timelinePosition).ClipIndex].SourcePath), fullPath, StringComparison.OrdinalIgnoreCase))
+            SeekTimeline(_timelinePosition);
+    }
+
+    private async Task<string> PreparePreviewSourceAsync(string fullPath)
+    {
+        await _previewAudioGate.WaitAsync(_lifetime.Token);
+        try
+        {
+            return await EnsurePreviewSourceAsync(fullPath);
+        }
+        finally
+        {
+            _previewAudioGate.Release();
+        }
+    }
+
+    private void RetryPreviewAudio(object sender, RoutedEventArgs e)
+    {
+        if (_rows.Count == 0 || _busy) return;
+        // Preparation starts again for the clip under the playhead, and the error is cleared, so
+        // the overlay switches back to the preparing state.
+        BeginPreviewPreparation(_rows[LocatePosition(_timelinePosition).ClipIndex].SourcePath);
+        SeekTimeline(_timelinePosition);
     }
 
     private void ShowPreviewAudioStatus(string sourcePath)
@@ -482,6 +567,61 @@ public partial class EditorWindow
     private PreviewSlot? AudioPreviewFor(WpfMediaElement element) => ReferenceEquals(element, _primaryPreview.AudioElement) ? _primaryPreview :
         ReferenceEquals(element, _secondaryPreview.AudioElement) ? _secondaryPreview : null;
 
+    private void PreviewMediaOpened(object sender, RoutedEventArgs e)
+    {
+        if (sender is not WpfMediaElement element || PreviewFor(element) is not { SourcePath: not null } slot) return;
+        slot.VideoReady = true;
+        PreviewSlotOpened(slot);
+    }
+
+    private void PreviewAudioOpened(object sender, RoutedEventArgs e)
+    {
+        if (sender is not WpfMediaElement element || AudioPreviewFor(element) is not { SourcePath: not null } slot) return;
+        slot.AudioReady = true;
+        PreviewSlotOpened(slot);
+    }
+
+    private void PreviewSlotOpened(PreviewSlot slot)
+    {
+        // A slot with a separate audio track waits for both elements to open.
+        if (!slot.Ready) return;
+        if (slot.ActivateWhenReady)
+        {
+            ActivatePreview(slot, slot.PendingPosition, slot.PendingPlayback);
+            return;
+        }
+        // A preloaded standby was started only to open its media; it waits paused and muted at
+        // the start of its clip until it is swapped in.
+        slot.SetPosition(slot.PendingPosition);
+        slot.Pause();
+        slot.SetVolume(0);
+    }
+
+    private void PreviewMediaFailed(object? sender, ExceptionRoutedEventArgs e)
+    {
+        if (sender is not WpfMediaElement element || (PreviewFor(element) ?? AudioPreviewFor(element)) is not { SourcePath: not null } slot) return;
+        // A failed preload is dropped quietly; opening that clip later loads it again and shows
+        // the failure then.
+        var shown = slot == _activePreview || slot.ActivateWhenReady;
+        slot.Reset(clearSource: true);
+        if (!shown) return;
+        PausePlayback();
+        _waitingForClip = false;
+        PreviewStatusTitle.Text = "НЕ УДАЛОСЬ ОТКРЫТЬ КЛИП";
+        PreviewStatusText.Text = e.ErrorException?.Message ?? "Проигрыватель не смог открыть видео.";
+        PreviewLoadingProgress.Visibility = Visibility.Collapsed;
+        RetryPreviewButton.Visibility = Visibility.Collapsed;
+        PreviewStatusOverlay.Visibility = Visibility.Visible;
+    }
+
+    private void PreviewMediaEnded(object sender, RoutedEventArgs e)
+    {
+        // A file can end a few frames before its probed duration, short of the timer's switch
+        // point, so the end of the active video also moves on to the next clip.
+        if (sender is WpfMediaElement element && PreviewFor(element) == _activePreview && _playing && !_waitingForClip)
+            AdvanceToNextClip();
+    }
+
     /// <summary>
     /// Maps a joined-timeline position to a clip index and an offset inside that clip's range.
     /// Example: durations 10s and 20s, position 15s gives (1, 5s). Positions past the end clamp to
@@ -536,6 +676,34 @@ public partial class EditorWindow
 
     private TimeSpan PrefixDuration(int exclusiveIndex) => TimeSpan.FromTicks(_rows.Take(exclusiveIndex).Sum(row => row.Range.Duration.Ticks));
 
+    private TimeSpan TotalDuration => PrefixDuration(_rows.Count);
+
+    private void TogglePlay(object sender, RoutedEventArgs e)
+    {
+        if (_rows.Count == 0) return;
+        if (_playing)
+        {
+            PausePlayback();
+            return;
+        }
+        // Play at the end of the timeline starts again from the beginning.
+        if (_timelinePosition >= TotalDuration - TimeSpan.FromMilliseconds(30))
+            _timelinePosition = TimeSpan.Zero;
+        _playing = true;
+        PlayButton.Content = "Ⅱ";
+        SeekTimeline(_timelinePosition);
+    }
+
+    private void PausePlayback()
+    {
+        _playing = false;
+        // Pending playback is cleared too, so a clip still opening does not start on its own.
+        _activePreview.PendingPlayback = false;
+        _standbyPreview.PendingPlayback = false;
+        _activePreview.Pause();
+        PlayButton.Content = "▶";
+    }
+
     /// <summary>
     /// While scrubbing, only the displayed position moves. The real seek happens on mouse up, or
     /// when the debounce timer fires after movement stops.
@@ -581,7 +749,7 @@ public partial class EditorWindow
     {
         if (FindAncestor<System.Windows.Controls.Primitives.Thumb>(e.OriginalSource as DependencyObject) != null) return;
         if (FindTaggedMarker(e.OriginalSource as DependencyObject) != null) return;
-        SelectMarker(null, reloadEditor: true);
+        SelectMarker(null, redraw: true);
         var clickedX = e.GetPosition(TimelineSurface).X;
         SeekTimeline(XToTimelinePosition(clickedX));
     }
@@ -628,7 +796,7 @@ public partial class EditorWindow
             if (distance < nearestDistance) { nearest = marker; nearestDistance = distance; }
         }
         if (nearest == null || nearestDistance > 18) return;
-        SelectMarker(nearest, reloadEditor: false);
+        SelectMarker(nearest, redraw: false);
         BeginMarkerEdit(nearest);
         // Right-click on or near the playhead picks the marker whose drawn X is closest to the
         // click. It ignores markers that cannot be placed on the timeline, and does nothing if the

@@ -10,7 +10,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using RalvaRel.Core.Infrastructure;
 using RalvaRel.Core.Models;
 using RalvaRel.Core.Services;
 using WpfColor = System.Windows.Media.Color;
@@ -331,8 +330,9 @@ public partial class EditorWindow : Window
         if (GetDraggedMedia(e) is { } media)
         {
             var after = e.GetPosition((Border)sender).X > ((Border)sender).ActualWidth / 2;
-            await AddMediaToTimelineAsync(media, _rows.IndexOf(target) + (after ? 1 : 0));
+            // Marked handled before the await, or the surface's drop handler adds the file again.
             e.Handled = true;
+            await AddMediaToTimelineAsync(media, _rows.IndexOf(target) + (after ? 1 : 0));
             return;
         }
 
@@ -475,6 +475,48 @@ public partial class EditorWindow : Window
         return new MediaFileRow(path, info.CreationTime, info.LastWriteTimeUtc, info.Length);
     }
 
+    /// <summary>
+    /// Adds the whole file as a new clip at the given slot, or at the end, and moves the playhead
+    /// to its start.
+    /// </summary>
+    private async Task AddMediaToTimelineAsync(MediaFileRow media, int? insertIndex = null)
+    {
+        if (_busy || _closing)
+            return;
+        if (media.Duration <= TimeSpan.Zero)
+        {
+            try
+            {
+                media.Duration = await _ffmpeg.ProbeDurationAsync(media.FilePath, _lifetime.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+            if (_closing)
+                return;
+        }
+        // A clip shorter than the 80 ms every clip keeps, or an unreadable file, is refused.
+        if (media.Duration < TimeSpan.FromMilliseconds(80))
+        {
+            MessageBox.Show(this, "Не удалось прочитать длительность видео. Файл повреждён или ещё записывается.",
+                "Видео не добавлено", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        PushHistory();
+        var index = Math.Clamp(insertIndex ?? _rows.Count, 0, _rows.Count);
+        _rows.Insert(index, new IntervalRow(0, Guid.NewGuid(), media.FilePath, media.Duration, new TimelineRange(TimeSpan.Zero, media.Duration)));
+        Renumber();
+        if (!_previewSources.ContainsKey(Path.GetFullPath(media.FilePath)))
+            BeginPreviewPreparation(media.FilePath);
+        ApplyVisuals();
+        ClipsList.SelectedIndex = index;
+        _timelinePosition = PrefixDuration(index);
+        ResetPlaybackAfterEdit(keepPosition: true);
+        _ = GenerateThumbnailStripAsync(media.FilePath, media.Duration);
+    }
+
     private int TimelineInsertionIndex(double x)
     {
         var left = 0d;
@@ -555,7 +597,7 @@ public partial class EditorWindow : Window
         ApplyVisuals();
         // The right half is selected after a split.
         ClipsList.SelectedIndex = selectedIndex;
-        ResetPlaybackAfterEdit(pause: true);
+        ResetPlaybackAfterEdit(keepPosition: true);
     }
 
     private void RemoveSelectedClip(object sender, RoutedEventArgs e)
@@ -595,6 +637,7 @@ public partial class EditorWindow : Window
         if (sender is not Thumb { DataContext: IntervalRow row })
             return;
         ClipsList.SelectedItem = row;
+        _trimOriginStart = row.Range.Start;
         // History is pushed once when a trim starts, so the whole drag undoes as one step.
         PushHistory();
         PausePlayback();
@@ -608,7 +651,9 @@ public partial class EditorWindow : Window
         // Every clip keeps at least 80 ms. The start is limited to 0..end-80 ms and the end to
         // start+80 ms..source duration.
         var maximumStart = row.Range.End - TimeSpan.FromMilliseconds(80);
-        var requestedStart = row.Range.Start + delta;
+        // The left thumb stays in place while the clip shrinks from the right, so its change is
+        // counted from the drag start, not from the previous event.
+        var requestedStart = _trimOriginStart + delta;
         if (requestedStart < TimeSpan.Zero)
             requestedStart = TimeSpan.Zero;
         if (requestedStart > maximumStart)
@@ -647,7 +692,7 @@ public partial class EditorWindow : Window
         // total duration.
         if (_timelinePosition > TotalDuration)
             _timelinePosition = TotalDuration;
-        UpdateTimeDisplays(seekPlayer: false);
+        UpdateTimeDisplays(autoScroll: false);
     }
 
     private void TrimCompleted(object sender, DragCompletedEventArgs e)

@@ -16,7 +16,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using WinForms = System.Windows.Forms;
 namespace RalvaRel.App.Views {
-    public partial class EditorWindow : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+    public partial class EditorWindow : Window {
         private void TimelineMouseWheel(object sender, MouseWheelEventArgs e) {
             if (TimelineScroll == null || ZoomSlider == null) {
                 return;
@@ -69,10 +69,10 @@ namespace RalvaRel.App.Views {
         }
         /// <summary>
         /// Rebuilds clip rows from the given states and drops all markers. Clips shorter than 80 ms
-        /// are discarded. Positions are renumbered 1..n in order. selectedIndex is clamped into
+        /// are discarded. Positions are renumbered 1..n in order. activeClipIndex is clamped into
         /// range and ignored when no rows remain.
         /// </summary>
-        private void ReplaceClips(IEnumerable<TimelineClipState> clips, int selectedIndex) {
+        private void ReplaceClips(IEnumerable<TimelineClipState> clips, int activeClipIndex = 0) {
             _rows.Clear();
             _markers.Clear();
             _selectedMarker = null;
@@ -86,7 +86,7 @@ namespace RalvaRel.App.Views {
             }
             ApplyVisuals();
             if (_rows.Count > 0) {
-                ClipsList.SelectedIndex = Math.Clamp(selectedIndex, 0, _rows.Count - 1);
+                ClipsList.SelectedIndex = Math.Clamp(activeClipIndex, 0, _rows.Count - 1);
             }
             UpdateTimelineLayout();
         }
@@ -95,7 +95,7 @@ namespace RalvaRel.App.Views {
         /// markers whose clip was filtered out stay in _markers but cannot be placed on the
         /// timeline.
         /// </summary>
-        private void ReplaceSnapshot(TimelineSnapshot snapshot, int selectedIndex) {
+        private void ReplaceSnapshot(TimelineSnapshot snapshot, int selectedIndex = 0) {
             _rows.Clear();
             using (IEnumerator<TimelineClipState> enumerator = (from clip in snapshot.Clips
                                                                 where clip.Range.Duration >= TimeSpan.FromMilliseconds(80.0)
@@ -123,7 +123,7 @@ namespace RalvaRel.App.Views {
                 // Preparing takes precedence over an earlier error. The lookup key is the full
                 // path, so it matches the keys of the preparation maps even when rows hold
                 // relative paths.
-                row.AudioStatus = (_previewPreparationTasks.ContainsKey(key) ? AudioPreparationStatus.Preparing : (_previewPreparationErrors.ContainsKey(key) ? AudioPreparationStatus.Unavailable : AudioPreparationStatus.Ready));
+                row.AudioStatus = (_previewPreparationTasks.ContainsKey(key) ? AudioPreparationStatus.Preparing : (_previewPreparationErrors.ContainsKey(key) ? AudioPreparationStatus.Failed : AudioPreparationStatus.Ready));
             }
         }
 
@@ -341,7 +341,7 @@ namespace RalvaRel.App.Views {
                 canvas.PreviewMouseMove += MarkerMouseMove;
                 canvas.PreviewMouseLeftButtonUp += MarkerMouseLeftButtonUp;
                 canvas.PreviewMouseRightButtonDown += delegate (object _, System.Windows.Input.MouseButtonEventArgs args) {
-                    SelectMarker(timelineMarker, scrollIntoView: false);
+                    SelectMarker(timelineMarker, redraw: false);
                     BeginMarkerEdit(timelineMarker);
                     args.Handled = true;
                 };

@@ -109,6 +109,12 @@ public partial class EditorWindow : Window
         finally { _openingPublication = false; }
     }
 
+    /// <summary>
+    /// The longest video the website takes for the report type: a forum complaint up to 90
+    /// minutes, an in-game report up to one.
+    /// </summary>
+    private TimeSpan PublicationLimit => _reportType == WebsiteReportType.Forum ? TimeSpan.FromMinutes(90) : TimeSpan.FromMinutes(1);
+
     private async Task<PublicationPreparation> PreparePublicationAsync(
         PublicationOptions options,
         IYouTubePublicationService youtube,
@@ -168,7 +174,9 @@ public partial class EditorWindow : Window
             var job = await youtube.CreateDraftAsync(upload.Token, options, operation.Token);
             return new PublicationPreparation(target, null, job);
         }
-        catch (Exception exception) when (File.Exists(target))
+        // A cancellation stays itself, so the dialog reports it as cancelled; the dialog already
+        // knows the local file from the progress reports.
+        catch (Exception exception) when (exception is not OperationCanceledException && File.Exists(target))
         {
             throw new PublicationPreparationException(target, exception);
         }
@@ -402,8 +410,8 @@ public partial class EditorWindow : Window
         _scrubDebounce.Stop();
         // Cancelling _lifetime also cancels every operation token linked to it.
         _lifetime.Cancel();
-        _primaryPreview.Reset(deletePreparedFiles: true);
-        _secondaryPreview.Reset(deletePreparedFiles: true);
+        _primaryPreview.Reset(clearSource: true);
+        _secondaryPreview.Reset(clearSource: true);
         // Cleanup runs without being awaited so closing is not delayed. It first waits for pending
         // preview preparations, so their files are not deleted while still being written.
         _ = CleanupWorkingDirectoryAsync(_previewPreparationTasks.Values.ToArray());

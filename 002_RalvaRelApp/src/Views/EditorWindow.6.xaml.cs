@@ -12,15 +12,9 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Rectangle = System.Windows.Shapes.Rectangle;
-using RalvaRel.Media;
-using RalvaRel.Core.Interop;
-using RalvaRel.Processing;
 using RalvaRel.Core.Models;
-using RalvaRel.Library;
-using RalvaRel.Media.Thumbnails;
 using RalvaRel.App.Services;
 using Velopack.Locators;
-using RalvaRel.App.Services.Publishing;
 
 namespace RalvaRel.App.Views;
 

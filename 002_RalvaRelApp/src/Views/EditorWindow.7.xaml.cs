@@ -6,15 +6,11 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using RalvaRel.App.ViewModels;
 using RalvaRel.Core.Models;
-using RalvaRel.Editing;
-using RalvaRel.Editing.Editing;
 
 namespace RalvaRel.App.Views;
 
 public partial class EditorWindow : Window
 {
-    private sealed record TimelineClipState(Guid ClipId, string SourcePath, TimeSpan SourceDuration, TimelineRange Range);
-
     private sealed record TimelineMarkerState(Guid Id, Guid ClipId, TimeSpan SourceTime, string Label);
 
     /// <summary>

@@ -64,6 +64,7 @@ public partial class EditorWindow : Window
     private AdornerLayer? _dragLayer;
     private ClipDragAdorner? _dragAdorner;
     private bool _pressedOnTrim;
+    private TimeSpan _trimOriginStart;
     private bool _draggingProgress;
     private bool _resumePlaybackAfterScrub;
     private bool _playing;
@@ -228,6 +229,110 @@ public partial class EditorWindow : Window
         }
     }
 
+    private async Task LoadLibraryAsync()
+    {
+        var folder = _settings.SaveFolder;
+        FileInfo[] files;
+        try
+        {
+            // Listing a large folder touches the disk for every file, so it runs off the UI thread.
+            files = await Task.Run(() => Directory.Exists(folder)
+                ? new DirectoryInfo(folder).GetFiles("*.mp4").OrderByDescending(file => file.CreationTimeUtc).ToArray()
+                : []);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            ErrorReportService.Report("view-editor", exception);
+            return;
+        }
+        if (_closing) return;
+
+        // New rows start without thumbnails, so the queue and the attempt marks of the old rows
+        // go; bitmaps already made come back from _libraryThumbnails without FFmpeg.
+        _library.Clear();
+        _libraryThumbnailQueue.Clear();
+        _queuedLibraryThumbnails.Clear();
+        _attemptedLibraryThumbnails.Clear();
+        foreach (var file in files)
+            _library.Add(new MediaFileRow(file.FullName, file.CreationTime, file.LastWriteTimeUtc, file.Length));
+        QueueVisibleLibraryThumbnails();
+    }
+
+    private void LibraryScrollChanged(object sender, ScrollChangedEventArgs e) => QueueVisibleLibraryThumbnails();
+
+    private void QueueVisibleLibraryThumbnails()
+    {
+        // Scrolling raises many events; one pass after layout, once the containers of the new
+        // viewport exist, is enough.
+        if (_libraryVisibilityRefreshPending || _closing) return;
+        _libraryVisibilityRefreshPending = true;
+        Dispatcher.BeginInvoke(() =>
+        {
+            _libraryVisibilityRefreshPending = false;
+            // The list virtualises its rows, so only rows near the viewport have containers and
+            // get a thumbnail. Each file is tried once per library load.
+            foreach (var file in _library)
+            {
+                if (LibraryList.ItemContainerGenerator.ContainerFromItem(file) is not FrameworkElement { IsVisible: true } ||
+                    _attemptedLibraryThumbnails.Contains(file.FilePath) ||
+                    !_queuedLibraryThumbnails.Add(file.FilePath))
+                    continue;
+                _libraryThumbnailQueue.Enqueue(file);
+            }
+            _ = RunLibraryThumbnailWorkerAsync();
+        }, DispatcherPriority.Background);
+    }
+
+    private async Task RunLibraryThumbnailWorkerAsync()
+    {
+        // One worker drains the queue, so thumbnails appear one by one in viewport order.
+        if (_libraryThumbnailWorkerRunning) return;
+        _libraryThumbnailWorkerRunning = true;
+        try
+        {
+            while (!_closing && _libraryThumbnailQueue.TryDequeue(out var file))
+            {
+                _queuedLibraryThumbnails.Remove(file.FilePath);
+                _attemptedLibraryThumbnails.Add(file.FilePath);
+                await GenerateLibraryThumbnailAsync(file);
+            }
+        }
+        finally
+        {
+            _libraryThumbnailWorkerRunning = false;
+        }
+    }
+
+    private static MediaFileRow? LibraryRowAt(DependencyObject? source) =>
+        FindAncestor<ListBoxItem>(source)?.DataContext as MediaFileRow;
+
+    private async void LibraryDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        if (_busy || _closing || LibraryRowAt(e.OriginalSource as DependencyObject) is not { } media) return;
+        e.Handled = true;
+        await AddMediaToTimelineAsync(media);
+    }
+
+    private void LibraryMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        _libraryDragStart = e.GetPosition(LibraryList);
+        _libraryDragItem = LibraryRowAt(e.OriginalSource as DependencyObject);
+    }
+
+    private void LibraryMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+    {
+        if (_libraryDragItem is null || e.LeftButton != System.Windows.Input.MouseButtonState.Pressed)
+            return;
+        var pointer = e.GetPosition(LibraryList);
+        if (Math.Abs(pointer.X - _libraryDragStart.X) < SystemParameters.MinimumHorizontalDragDistance &&
+            Math.Abs(pointer.Y - _libraryDragStart.Y) < SystemParameters.MinimumVerticalDragDistance)
+            return;
+        // The row itself is the drag data, which the timeline and the preview accept as a copy.
+        var media = _libraryDragItem;
+        _libraryDragItem = null;
+        DragDrop.DoDragDrop(LibraryList, media, DragDropEffects.Copy);
+    }
+
     private async Task<ProcessRunResult> RunPreviewProcessingAsync(
         IEnumerable<string> arguments,
         CancellationToken cancellationToken)
@@ -308,6 +413,64 @@ public partial class EditorWindow : Window
         var key = $"timeline-v2|{Path.GetFullPath(sourcePath).ToUpperInvariant()}|{info.Length}|{info.LastWriteTimeUtc.Ticks}";
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key))).ToLowerInvariant();
         return Path.Combine(AppPaths.ThumbnailCacheRoot, $"{hash}-timeline.jpg");
+    }
+
+    private static string LibraryThumbnailCachePath(MediaFileRow file)
+    {
+        // Keyed like the timeline strips, so a rewritten file gets a new thumbnail.
+        var key = $"library-v1|{Path.GetFullPath(file.FilePath).ToUpperInvariant()}|{file.Length}|{file.LastWriteTimeUtc.Ticks}";
+        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key))).ToLowerInvariant();
+        return Path.Combine(AppPaths.ThumbnailCacheRoot, $"{hash}-library.jpg");
+    }
+
+    /// <summary>
+    /// Returns a frozen bitmap, decoded at the given width when it is above zero, or null when the
+    /// file is missing, locked or not a readable image.
+    /// </summary>
+    private static BitmapSource? LoadCachedBitmap(string path, int decodePixelWidth)
+    {
+        if (!File.Exists(path)) return null;
+        try
+        {
+            // OnLoad reads the whole file before the stream closes, so the cache file is not held
+            // open and can be replaced or evicted.
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var image = new BitmapImage();
+            image.BeginInit();
+            image.CacheOption = BitmapCacheOption.OnLoad;
+            image.StreamSource = stream;
+            if (decodePixelWidth > 0)
+                image.DecodePixelWidth = decodePixelWidth;
+            image.EndInit();
+            image.Freeze();
+            return image;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or NotSupportedException or FormatException or InvalidOperationException or ArgumentException)
+        {
+            return null;
+        }
+    }
+
+    private static void CleanupThumbnailCache() => TrimCache(AppPaths.ThumbnailCacheRoot, 256L * 1024 * 1024);
+
+    private static void CleanupEditorPreviewCache() => TrimCache(AppPaths.EditorPreviewCacheRoot, 2L * 1024 * 1024 * 1024);
+
+    private static void TrimCache(string root, long budgetBytes)
+    {
+        var directory = new DirectoryInfo(root);
+        if (!directory.Exists) return;
+        // Entries are kept newest first until the budget is spent; preview audio touches its write
+        // time on use, so the least recently used goes first. Partial files older than an hour
+        // are leftovers of interrupted runs; younger ones may belong to another open editor.
+        long kept = 0;
+        foreach (var file in directory.GetFiles().OrderByDescending(file => file.LastWriteTimeUtc))
+        {
+            var leftover = file.Name.Contains(".partial.", StringComparison.OrdinalIgnoreCase);
+            if (leftover ? file.LastWriteTimeUtc > DateTime.UtcNow.AddHours(-1) : (kept += file.Length) <= budgetBytes)
+                continue;
+            try { file.Delete(); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
+        }
     }
 
     private async Task CreateTimelineThumbnailAsync(string sourcePath, TimeSpan sourceDuration, string cachePath)
