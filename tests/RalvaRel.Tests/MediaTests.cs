@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
 using RalvaRel.App.Infrastructure;
 using RalvaRel.App.Services;
 using RalvaRel.Core.Models;
@@ -78,6 +80,9 @@ public sealed class MediaTests : IDisposable
             ], target, new AppSettings(), null, default);
         Assert.InRange((await _ffmpeg.ProbeDurationAsync(target)).TotalSeconds, 2.4, 2.6);
         Assert.Equal(1, await _ffmpeg.ProbeAudioStreamCountAsync(target));
+        // The moving clip's tones are kept, not replaced by silence.
+        var volume = await _ffmpeg.RunAsync(["-ss", "1.6", "-i", target, "-map", "0:a", "-af", "volumedetect", "-f", "null", "-"]);
+        Assert.True(double.Parse(Regex.Match(volume.StandardError, @"max_volume: (\S+) dB").Groups[1].Value, CultureInfo.InvariantCulture) > -30);
         Assert.True(await _ffmpeg.CountUniqueVideoFramesAsync(target, TimeSpan.Zero, TimeSpan.FromSeconds(1.4)) <= 2);
         Assert.True(await _ffmpeg.CountUniqueVideoFramesAsync(target, TimeSpan.FromSeconds(1.6), TimeSpan.FromSeconds(0.8)) >= 15);
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(target)!));
