@@ -247,14 +247,24 @@ public partial class EditorWindow : Window
         }
         if (_closing) return;
 
-        // New rows start without thumbnails, so the queue and the attempt marks of the old rows
-        // go; bitmaps already made come back from _libraryThumbnails without FFmpeg.
+        // Rows of unchanged files are kept with their thumbnail and probed duration; a file that
+        // is new or rewritten gets a new row, and no remembered bitmap of an older file.
+        var previous = _library.DistinctBy(row => row.FilePath, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(row => row.FilePath, StringComparer.OrdinalIgnoreCase);
         _library.Clear();
         _libraryThumbnailQueue.Clear();
         _queuedLibraryThumbnails.Clear();
         _attemptedLibraryThumbnails.Clear();
         foreach (var file in files)
+        {
+            if (previous.TryGetValue(file.FullName, out var row) && row.Length == file.Length && row.LastWriteTimeUtc == file.LastWriteTimeUtc)
+            {
+                _library.Add(row);
+                continue;
+            }
+            _libraryThumbnails.Remove(file.FullName);
             _library.Add(new MediaFileRow(file.FullName, file.CreationTime, file.LastWriteTimeUtc, file.Length));
+        }
         QueueVisibleLibraryThumbnails();
     }
 
