@@ -77,6 +77,9 @@ public partial class MainWindow : Window
         _diskGate.Changed += (_, allowed) => Dispatcher.InvokeAsync(() => DiskAccessChanged(allowed));
         Disk.AccessLost += (_, _) => _diskGate.Invalidate();
         authentication.AuthenticationStateChanged += (_, _) => Dispatcher.InvokeAsync(() => RefreshDiskAccessAsync(force: true));
+        // The Disk item is hidden while access is off, so its page cannot re-check it; opening the
+        // window does (the gate throttles it to once per 30 s), e.g. after a start while offline.
+        Activated += async (_, _) => await RefreshDiskAccessAsync();
 
         _saveHotkey = new HotkeyService(this, SaveHotkeyId);
         _saveHotkey.Pressed += (_, _) => _viewModel.SaveReplayCommand.Execute(null);
@@ -122,7 +125,8 @@ public partial class MainWindow : Window
         ApplyOverlay();
         _tick.Start();
         _updateCheck.Start();
-        await RefreshDiskAccessAsync();
+        // The site may take up to 10 s to answer; recording does not wait for it.
+        _ = RefreshDiskAccessAsync();
         try
         {
             await _recorder.StartAsync(_settings, _lifetime.Token);
@@ -453,9 +457,12 @@ public partial class MainWindow : Window
     private void RegisterHotkeys()
     {
         var failed = new List<string>();
+        // All are released first, so chords swapped between the shortcuts can be taken again.
+        _saveHotkey.Suspend();
+        _pauseResumeHotkey.Suspend();
+        _screenshotHotkey.Suspend();
         if (!_saveHotkey.TrySet(_settings.Hotkey)) failed.Add(_settings.Hotkey);
-        if (string.IsNullOrWhiteSpace(_settings.PauseResumeHotkey)) _pauseResumeHotkey.Suspend();
-        else if (!_pauseResumeHotkey.TrySet(_settings.PauseResumeHotkey)) failed.Add(_settings.PauseResumeHotkey);
+        if (!string.IsNullOrWhiteSpace(_settings.PauseResumeHotkey) && !_pauseResumeHotkey.TrySet(_settings.PauseResumeHotkey)) failed.Add(_settings.PauseResumeHotkey);
         if (!_screenshotHotkey.TrySet(_settings.ScreenshotHotkey)) failed.Add(_settings.ScreenshotHotkey);
         if (failed.Count > 0)
             Notify("Не удалось назначить сочетания: " + string.Join(", ", failed) + ". Возможно, они заняты другой программой.", Forms.ToolTipIcon.Warning);
@@ -566,6 +573,8 @@ public partial class MainWindow : Window
         _tick.Stop();
         _updateCheck.Stop();
         _overlay?.Close();
+        // A placement overlay closing with this window raises OverlayPlacementChanged(false).
+        _overlay = null;
         Timers.Detach();
         _soundPlayer.Dispose();
         _cues.Dispose();
