@@ -147,6 +147,9 @@ public static class ScreenshotService
             var final = Path.Combine(folder, name);
             // The image is encoded under a hidden partial name and renamed only when complete.
             var partial = Path.Combine(folder, "." + name + ".partial");
+            // The monitor's bounds are physical pixels; under the process's system DPI awareness a
+            // monitor scaled unlike the primary one would be copied from scaled coordinates.
+            var dpiContext = MonitorService.SetThreadDpiAwarenessContext(MonitorService.PerMonitorAwareV2);
             try
             {
                 using var bitmap = new Bitmap(monitor.Width, monitor.Height, PixelFormat.Format32bppArgb);
@@ -171,6 +174,7 @@ public static class ScreenshotService
             }
             finally
             {
+                if (dpiContext != 0) MonitorService.SetThreadDpiAwarenessContext(dpiContext);
                 if (File.Exists(partial)) File.Delete(partial);
             }
         }, cancellationToken);
