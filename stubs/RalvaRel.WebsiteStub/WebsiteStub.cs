@@ -143,9 +143,6 @@ public sealed class WebsiteStub : IAsyncDisposable
             ? Results.File(link.Path, "application/octet-stream", link.Download ? Path.GetFileName(link.Path) : null)
             : Error(404, "Ссылка устарела."));
         app.MapGet("/v/{token}", (string token) => File.Exists(VideoFile(token)) ? Results.File(VideoFile(token), "video/mp4") : Error(404, "Видео не найдено."));
-        app.MapGet("/screen/{token}", (string token) => Directory.Exists(Path.Combine(_data, "screens", token))
-            ? Results.Json(Directory.GetFiles(Path.Combine(_data, "screens", token)).Select(Path.GetFileName))
-            : Error(404, "Подборка не найдена."));
         // Signed part URLs need no sign-in, like object storage; the signature is the permission.
         app.MapPut("/storage/{id}/{number:int}", async (string id, int number, string signature, HttpContext context) =>
         {

@@ -7,6 +7,21 @@ using RalvaRel.Stubs;
 
 namespace RalvaRel.Tests;
 
+internal static class UserFolders
+{
+    /// <summary>
+    /// The installation identity and the error queue live under LocalApplicationData, which on
+    /// Linux follows XDG_DATA_HOME: the tests point it at a temporary folder, not the user's home.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void Redirect()
+    {
+        var root = Directory.CreateTempSubdirectory("ralvarel-user-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch (IOException) { } };
+    }
+}
+
 /// <summary>
 /// Sign-in, the disk, video and screenshot publishing and error reports through the app's own
 /// website classes, against the website stand-in on 127.0.0.1.

@@ -105,9 +105,11 @@ public sealed class AuthenticationService : IDisposable
         {
             using var response = await _http.PostAsJsonAsync(WebsiteBaseUrl + "/api/v1/desktop/auth/logout", new { refreshToken = session.RefreshToken }, Json, cancellationToken);
         }
-        catch (HttpRequestException)
+        catch (Exception exception) when (exception is HttpRequestException
+            || exception is OperationCanceledException && !cancellationToken.IsCancellationRequested)
         {
-            // Signing out of this computer must not depend on the site being reachable.
+            // Signing out of this computer must not depend on the site being reachable; a
+            // connect timeout comes as a cancellation.
         }
         SignOutLocally();
     }
