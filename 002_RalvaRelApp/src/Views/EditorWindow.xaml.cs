@@ -442,18 +442,9 @@ public partial class EditorWindow : Window
         if (!File.Exists(path)) return null;
         try
         {
-            // OnLoad reads the whole file before the stream closes, so the cache file is not held
-            // open and can be replaced or evicted.
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.StreamSource = stream;
-            if (decodePixelWidth > 0)
-                image.DecodePixelWidth = decodePixelWidth;
-            image.EndInit();
-            image.Freeze();
-            return image;
+            // The screenshots page's loader does not hold the file open, so the cache file can be
+            // replaced or evicted.
+            return ScreenshotsView.LoadBitmap(path, decodePixelWidth);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or NotSupportedException or FormatException or InvalidOperationException or ArgumentException)
         {

@@ -645,7 +645,7 @@ public partial class ScreenshotsView : UserControl
             PreviewSurface.ReleaseMouseCapture();
     }
 
-    private static BitmapImage LoadBitmap(string path, int decodeWidth = 0)
+    internal static BitmapImage LoadBitmap(string path, int decodeWidth = 0)
     {
         // FileShare.ReadWrite | Delete lets the capture tool keep writing a shot, and lets a shot
         // be deleted, while it is being read. OnLoad decodes everything before the stream is
