@@ -127,18 +127,11 @@ public partial class MainWindow : Window
         _updateCheck.Start();
         // The site may take up to 10 s to answer; recording does not wait for it.
         _ = RefreshDiskAccessAsync();
-        try
+        await RunAsync("capture-start", null, "Не удалось начать запись: ", async () =>
         {
             await _recorder.StartAsync(_settings, _lifetime.Token);
             _cues.Play(CaptureCue.VideoStarted);
-        }
-        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
-        catch (Exception exception)
-        {
-            ErrorReportService.Report("capture-start", exception);
-            ShowError("Не удалось начать запись: " + exception.Message);
-        }
-        RefreshDashboard();
+        });
     }
 
     private async void OnTick(object? sender, EventArgs e)
@@ -201,92 +194,66 @@ public partial class MainWindow : Window
         RefreshDashboard();
     }
 
-    private async Task SaveReplayAsync()
+    private Task SaveReplayAsync() => RunAsync("save-replay", "Сохраняем повтор…", string.Empty, async () =>
     {
-        _viewModel.BusyText = "Сохраняем повтор…";
-        _viewModel.IsBusy = true;
-        try
+        _recorder.EnsureSaveSpace(_settings.SaveFolder, ReplaySaveWindow.Since(_recorder.RecordedDuration, _savedBaseline).NewDuration);
+        var captured = await _recorder.SaveNewReplayAsync(_savedBaseline, boundary => _savedBaseline = boundary, _lifetime.Token, ObsReplayEngine.MinimumSaveBufferDuration);
+        var saved = await new ReplayService(_ffmpeg).SaveCapturedReplayAsync(captured.FilePath, _settings.SaveFolder, captured.SaveWindow, _lifetime.Token, _settings);
+        _cues.Play(CaptureCue.VideoSaved);
+        Notify("Повтор сохранён: " + Path.GetFileName(saved.FilePath), Forms.ToolTipIcon.Info);
+    });
+
+    private Task ToggleRecordingAsync() => RunAsync("capture-toggle", null, string.Empty, async () =>
+    {
+        if (_recorder.IsRecording)
         {
-            _recorder.EnsureSaveSpace(_settings.SaveFolder, ReplaySaveWindow.Since(_recorder.RecordedDuration, _savedBaseline).NewDuration);
-            var captured = await _recorder.SaveNewReplayAsync(_savedBaseline, boundary => _savedBaseline = boundary, _lifetime.Token, ObsReplayEngine.MinimumSaveBufferDuration);
-            var saved = await new ReplayService(_ffmpeg).SaveCapturedReplayAsync(captured.FilePath, _settings.SaveFolder, captured.SaveWindow, _lifetime.Token, _settings);
-            _cues.Play(CaptureCue.VideoSaved);
-            Notify("Повтор сохранён: " + Path.GetFileName(saved.FilePath), Forms.ToolTipIcon.Info);
+            await _recorder.PauseAsync();
+            _cues.Play(CaptureCue.VideoPaused);
         }
+        else
+        {
+            if (_recorder.IsPaused) await _recorder.ResumeAsync();
+            else await _recorder.StartAsync(_settings, _lifetime.Token);
+            _cues.Play(CaptureCue.VideoStarted);
+        }
+    });
+
+    private Task ClearBufferAsync() => RunAsync("capture-clear", "Очищаем буфер…", string.Empty, async () =>
+    {
+        await _recorder.ClearBufferAsync(_lifetime.Token);
+        _savedBaseline = TimeSpan.Zero;
+    });
+
+    private Task TakeScreenshotAsync() => RunAsync("screenshot", null, "Не удалось сделать скриншот: ", async () =>
+    {
+        var path = await ScreenshotService.CaptureAsync(MonitorService.Resolve(_settings.MonitorDeviceName), _settings.ScreenshotFolder, _settings.ScreenshotQuality, _lifetime.Token);
+        _cues.Play(CaptureCue.ScreenshotSaved);
+        Screenshots.Reload(path);
+    });
+
+    /// <summary>
+    /// Runs one user action: the busy overlay while it lasts (when it has a text), the not-ready
+    /// notice, silence once exit has begun, and any other failure reported and shown.
+    /// </summary>
+    private async Task RunAsync(string area, string? busyText, string errorPrefix, Func<Task> action)
+    {
+        if (busyText is not null)
+        {
+            _viewModel.BusyText = busyText;
+            _viewModel.IsBusy = true;
+        }
+        try { await action(); }
         catch (ReplayBufferNotReadyException exception) { Notify(exception.Message, Forms.ToolTipIcon.Warning); }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (Exception exception)
         {
-            ErrorReportService.Report("save-replay", exception);
-            ShowError(exception.Message);
+            ErrorReportService.Report(area, exception);
+            ShowError(errorPrefix + exception.Message);
         }
         finally
         {
-            _viewModel.IsBusy = false;
+            if (busyText is not null) _viewModel.IsBusy = false;
             RefreshDashboard();
-        }
-    }
-
-    private async Task ToggleRecordingAsync()
-    {
-        try
-        {
-            if (_recorder.IsRecording)
-            {
-                await _recorder.PauseAsync();
-                _cues.Play(CaptureCue.VideoPaused);
-            }
-            else
-            {
-                if (_recorder.IsPaused) await _recorder.ResumeAsync();
-                else await _recorder.StartAsync(_settings, _lifetime.Token);
-                _cues.Play(CaptureCue.VideoStarted);
-            }
-        }
-        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
-        catch (Exception exception)
-        {
-            ErrorReportService.Report("capture-toggle", exception);
-            ShowError(exception.Message);
-        }
-        RefreshDashboard();
-    }
-
-    private async Task ClearBufferAsync()
-    {
-        _viewModel.BusyText = "Очищаем буфер…";
-        _viewModel.IsBusy = true;
-        try
-        {
-            await _recorder.ClearBufferAsync(_lifetime.Token);
-            _savedBaseline = TimeSpan.Zero;
-        }
-        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
-        catch (Exception exception)
-        {
-            ErrorReportService.Report("capture-clear", exception);
-            ShowError(exception.Message);
-        }
-        finally
-        {
-            _viewModel.IsBusy = false;
-            RefreshDashboard();
-        }
-    }
-
-    private async Task TakeScreenshotAsync()
-    {
-        try
-        {
-            var path = await ScreenshotService.CaptureAsync(MonitorService.Resolve(_settings.MonitorDeviceName), _settings.ScreenshotFolder, _settings.ScreenshotQuality, _lifetime.Token);
-            _cues.Play(CaptureCue.ScreenshotSaved);
-            Screenshots.Reload(path);
-        }
-        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
-        catch (Exception exception)
-        {
-            ErrorReportService.Report("screenshot", exception);
-            ShowError("Не удалось сделать скриншот: " + exception.Message);
         }
     }
 
