@@ -25,15 +25,16 @@ public sealed class MediaTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, true);
 
     /// <summary>
-    /// A test-pattern video (key frame every second) with the given number of tone tracks.
+    /// A test-pattern video (key frame every second) with the given number of tone tracks; a
+    /// replay-buffer capture is fragmented, and AAC priming then starts it before zero.
     /// </summary>
-    private async Task<string> MakeVideoAsync(string name, double seconds, int audioTracks = 1, string picture = "testsrc=rate=25")
+    private async Task<string> MakeVideoAsync(string name, double seconds, int audioTracks = 1, string picture = "testsrc=rate=25", bool fragmented = false)
     {
         var path = Path.Combine(_folder, name);
         var arguments = new List<string> { "-loglevel", "error", "-f", "lavfi", "-i", $"{picture}:size=160x120:duration={seconds}" };
         for (var track = 0; track < audioTracks; track++) arguments.AddRange(["-f", "lavfi", "-i", $"sine=f={440 + 220 * track}:d={seconds}"]);
         for (var input = 0; input <= audioTracks; input++) arguments.AddRange(["-map", $"{input}"]);
-        arguments.AddRange(["-c:v", "libx264", "-g", "25", "-pix_fmt", "yuv420p", "-c:a", "aac", path]);
+        arguments.AddRange(["-c:v", "libx264", "-g", "25", "-pix_fmt", "yuv420p", "-c:a", "aac", .. fragmented ? ["-movflags", "frag_keyframe+empty_moov+delay_moov"] : Array.Empty<string>(), path]);
         Assert.True((await _ffmpeg.RunAsync(arguments)).Success);
         return path;
     }
@@ -51,6 +52,12 @@ public sealed class MediaTests : IDisposable
         Assert.InRange((await _ffmpeg.ProbeDurationAsync(saved.FilePath)).TotalSeconds, 1.25, 1.75);
         Assert.Equal(2, await _ffmpeg.ProbeAudioStreamCountAsync(saved.FilePath));
         Assert.False(File.Exists(capture));
+        // The last 2 s of a fragmented capture begin on the key frame at 2 s, which FFmpeg seeks
+        // past (it counts from the negative start), so a stream copy would keep a second more.
+        var fragmented = await MakeVideoAsync("fragmented.mp4", 4, audioTracks: 2, fragmented: true);
+        var cut = await new ReplayService(_ffmpeg, Path.Combine(_folder, "drafts"))
+            .SaveCapturedReplayAsync(fragmented, library, new ReplaySaveWindow(TimeSpan.FromSeconds(2)), default, new AppSettings());
+        Assert.InRange((await _ffmpeg.ProbeDurationAsync(cut.FilePath)).TotalSeconds, 1.9, 2.1);
     }
 
     [Fact]
@@ -86,6 +93,10 @@ public sealed class MediaTests : IDisposable
         Assert.True(await _ffmpeg.CountUniqueVideoFramesAsync(target, TimeSpan.Zero, TimeSpan.FromSeconds(1.4)) <= 2);
         Assert.True(await _ffmpeg.CountUniqueVideoFramesAsync(target, TimeSpan.FromSeconds(1.6), TimeSpan.FromSeconds(0.8)) >= 15);
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(target)!));
+        // Twenty short cuts: a frame gained per clip would fail the exporter's length check.
+        var cuts = Path.Combine(_folder, "out", "cuts.mp4");
+        await new VideoExporter(_ffmpeg).ExportAsync(moving, Enumerable.Repeat(new TimelineRange(TimeSpan.FromSeconds(0.5), TimeSpan.FromSeconds(1.3)), 20).ToArray(), cuts, new AppSettings());
+        Assert.InRange((await _ffmpeg.ProbeDurationAsync(cuts)).TotalSeconds, 15.95, 16.05);
     }
 
     [Fact]

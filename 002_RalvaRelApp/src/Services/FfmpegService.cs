@@ -65,8 +65,9 @@ public sealed class FfmpegService
     }
 
     /// <summary>
-    /// True when a video keyframe lies at the position (timeline time from the file's start),
-    /// within 50 ms, so a stream copy cut there starts cleanly and keeps its length.
+    /// True when a video keyframe lies at or up to 50 ms before the position (timeline time from
+    /// the file's start, which may be negative), so a stream copy cut there, which starts at the
+    /// keyframe at or before the cut, keeps the requested range.
     /// </summary>
     public async Task<bool> IsVideoKeyframeAsync(string path, TimeSpan position, CancellationToken cancellationToken = default)
     {
@@ -75,10 +76,12 @@ public sealed class FfmpegService
         try
         {
             using var probe = await ProbeJsonAsync(["-select_streams", "v:0", "-read_intervals", $"{from}%{to}", "-show_entries", "packet=pts_time,flags:format=start_time", path], cancellationToken);
-            var start = Seconds(probe.RootElement.GetProperty("format"), "start_time");
+            // AAC priming gives a fragmented capture a negative start, from which FFmpeg counts -ss.
+            var start = probe.RootElement.GetProperty("format").TryGetProperty("start_time", out var value) &&
+                double.TryParse(value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) ? seconds : 0;
             return probe.RootElement.GetProperty("packets").EnumerateArray().Any(packet =>
                 packet.TryGetProperty("flags", out var flags) && flags.GetString()?.Contains('K') == true &&
-                Math.Abs((Seconds(packet, "pts_time") - start - position).TotalSeconds) <= 0.05);
+                position.TotalSeconds - (Seconds(packet, "pts_time").TotalSeconds - start) is >= -0.000001 and <= 0.05);
         }
         catch (InvalidDataException) { return false; }
     }

@@ -33,7 +33,8 @@ public sealed class VideoExporter(FfmpegService ffmpeg)
                 audioCounts[clip.SourcePath] = audio = await ffmpeg.ProbeAudioStreamCountAsync(clip.SourcePath, cancellationToken);
             var length = Number(clip.Range.Duration.TotalSeconds);
             arguments.AddRange(["-ss", Number(clip.Range.Start.TotalSeconds), "-t", length, "-i", clip.SourcePath]);
-            filter.Append($"[{index}:v:0]scale={width}:{height}:force_original_aspect_ratio=decrease,pad={width}:{height}:(ow-iw)/2:(oh-ih)/2,setsar=1,fps={rate},format=yuv420p[v{index}];");
+            // Each clip's picture is timed from zero before fps=, so no clip gains a frame.
+            filter.Append($"[{index}:v:0]setpts=PTS-STARTPTS,scale={width}:{height}:force_original_aspect_ratio=decrease,pad={width}:{height}:(ow-iw)/2:(oh-ih)/2,setsar=1,fps={rate},format=yuv420p[v{index}];");
             if (audio == 0) filter.Append("anullsrc=r=48000:cl=stereo");
             else if (audio == 1) filter.Append($"[{index}:a:0]");
             else filter.Append(string.Concat(Enumerable.Range(0, audio).Select(stream => $"[{index}:a:{stream}]")))
