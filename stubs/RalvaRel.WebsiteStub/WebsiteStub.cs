@@ -325,7 +325,7 @@ public sealed class WebsiteStub : IAsyncDisposable
         billing = PaidPlan ? new { endsAt = DateTimeOffset.UtcNow.AddDays(30) } : null
     };
 
-    private object YouTubeAccess() => new { allowed = false, configured = false, paidPlan = PaidPlan, desktopPublishing = false, channel = (object?)null, monthlyLimit = 0 };
+    private object YouTubeAccess() => new { allowed = false, configured = false, paidPlan = PaidPlan, desktopPublishing = false, channel = (object?)null, monthlyLimit = 0, canPublish = false };
 
     private IResult FinishDiskUpload(string id)
     {

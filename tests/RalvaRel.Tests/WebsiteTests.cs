@@ -57,6 +57,7 @@ public sealed class WebsiteTests : IAsyncLifetime
         await SignInAsync(_authentication);
         Assert.Equal([true], states);
         Assert.Equal("stub-user", _authentication.CurrentUser?.Id);
+        Assert.False(_authentication.CurrentSubscription?.Plan.CloudUpload);
 
         using var restored = new AuthenticationService(_site.BaseUrl, SessionPath);
         Assert.True(await restored.TryRestoreAsync(default));

@@ -31,6 +31,10 @@ public static class WindowWorkArea
         window.MaxWidth = width;
         window.MaxHeight = height;
         if (double.IsNaN(window.Left) || double.IsNaN(window.Top)) return;
+        // A window placed off every screen on purpose (the self-tests' windows) stays where it was put.
+        var bounds = new System.Drawing.Rectangle((int)(window.Left * dpi.DpiScaleX), (int)(window.Top * dpi.DpiScaleY),
+            (int)(window.ActualWidth * dpi.DpiScaleX), (int)(window.ActualHeight * dpi.DpiScaleY));
+        if (!Forms.Screen.AllScreens.Any(screen => screen.Bounds.IntersectsWith(bounds))) return;
         window.Left = Math.Clamp(window.Left, left, Math.Max(left, left + width - window.ActualWidth));
         window.Top = Math.Clamp(window.Top, top, Math.Max(top, top + height - window.ActualHeight));
     }

@@ -67,8 +67,9 @@ public sealed class AuthenticationService : IDisposable
     }
 
     /// <summary>
-    /// False while the code waits for approval on the site; true once approved. An expired or
-    /// denied code throws AuthenticationRequiredException.
+    /// False while the code waits for approval on the site; true once approved, with the plan
+    /// fetched (left unknown when the site cannot answer). An expired or denied code throws
+    /// AuthenticationRequiredException.
     /// </summary>
     public async Task<bool> PollDeviceAuthorizationAsync(DeviceAuthorization authorization, CancellationToken cancellationToken)
     {
@@ -81,6 +82,8 @@ public sealed class AuthenticationService : IDisposable
                 ? "Вход отклонён на сайте RalvaRel."
                 : "Код подключения истёк. Нажмите «Повторить».");
         SetSession(new StoredSession(result.RefreshToken, result.User), result);
+        try { await RefreshSubscriptionAsync(cancellationToken); }
+        catch (Exception exception) when (exception is HttpRequestException or RalvaRelApiException or JsonException) { }
         return true;
     }
 
@@ -124,8 +127,8 @@ public sealed class AuthenticationService : IDisposable
     }
 
     /// <summary>
-    /// Asks the site to open a YouTube publication for the next upload; Allowed is false when the
-    /// plan or the monthly limit does not cover it.
+    /// Asks the site to open a YouTube publication for the next upload; CanPublish is false when
+    /// the plan or the monthly limit does not cover it.
     /// </summary>
     public async Task<YouTubePublicationAccess> CreateYouTubePublicationAsync(CancellationToken cancellationToken, string baseUrl)
     {

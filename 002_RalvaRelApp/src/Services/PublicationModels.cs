@@ -56,7 +56,8 @@ public sealed record YouTubePublicationAccess(
     bool DesktopPublishing,
     YouTubeChannel? Channel,
     int MonthlyLimit,
-    bool DesktopPasswordlessApproval = false);
+    bool DesktopPasswordlessApproval = false,
+    bool CanPublish = false);
 
 /// <summary>
 /// A server-side YouTube upload of a cloud video. Status is pending (awaiting approval), queued,

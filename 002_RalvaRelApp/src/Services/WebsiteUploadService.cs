@@ -63,7 +63,7 @@ public sealed class WebsiteUploadService
         {
             Report(0, "Готовим публикацию на YouTube");
             var access = await _authentication.CreateYouTubePublicationAsync(cancellationToken, _uploadApiBaseUrl);
-            if (!access.Allowed)
+            if (!access.CanPublish)
             {
                 throw new RalvaRelApiException(
                     HttpStatusCode.PaymentRequired,

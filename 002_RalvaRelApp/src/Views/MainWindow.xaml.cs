@@ -44,6 +44,7 @@ public partial class MainWindow : Window
     private AppSettings _settings;
     private OverlayWindow? _overlay;
     private SettingsView? _settingsView;
+    private TaskCompletionSource<bool>? _settingsLeave;
     private TimeSpan _savedBaseline;
     private string _page = "record";
     private bool _recovering;
@@ -267,8 +268,8 @@ public partial class MainWindow : Window
             MessageBox.Show(this, "Отметьте скриншоты, которые нужно опубликовать.", "RalvaRel", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        new ScreenshotPublicationWindow(paths, note, _authentication, _lifetime.Token,
-            exception => ErrorReportService.Report("screenshot-publication", exception)) { Owner = this }.ShowDialog();
+        // The window reports its own errors to the site and shows them, so nothing is added here.
+        new ScreenshotPublicationWindow(paths, note, _authentication, _lifetime.Token, _ => { }) { Owner = this }.ShowDialog();
     }
 
     private void OpenScreenshotFolder(object sender, RoutedEventArgs e) => OpenFolder(_settings.ScreenshotFolder);
@@ -367,7 +368,13 @@ public partial class MainWindow : Window
         {
             var result = MessageBox.Show(this, "Сохранить изменения?", "Настройки RalvaRel", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
             if (result == MessageBoxResult.Cancel) return false;
-            if (result == MessageBoxResult.Yes) return view.TryCommit() && _settingsView is null;
+            if (result == MessageBoxResult.Yes)
+            {
+                // OnSettingsSaved finishes the save; the chosen page opens once it has.
+                _settingsLeave = new TaskCompletionSource<bool>();
+                try { return view.TryCommit() && await _settingsLeave.Task; }
+                finally { _settingsLeave = null; }
+            }
         }
         await CloseSettingsAsync();
         return true;
@@ -393,11 +400,13 @@ public partial class MainWindow : Window
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             ShowError("Не удалось сохранить настройки: " + exception.Message);
+            _settingsLeave?.TrySetResult(false);
             return;
         }
         _settings = settings;
         await CloseSettingsAsync();
-        ShowPage("record");
+        if (_settingsLeave is { } leave) leave.TrySetResult(true);
+        else ShowPage("record");
         try { AutostartService.Apply(settings.StartWithWindows); }
         catch (Exception exception) { ErrorReportService.Report("autostart", exception); }
         RegisterHotkeys();
