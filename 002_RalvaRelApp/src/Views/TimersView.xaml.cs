@@ -88,10 +88,12 @@ public partial class TimersView : UserControl
         TimerBody.IsEnabled = _timers != null;
         if (_timers != null && _soundLibrary != null)
         {
-            foreach (var timer in _timers.Timers.Where(item => item.EndsAtUtc != null).OrderBy(item => item.EndsAtUtc))
-                _runningRows.Add(new TimerRow(timer.Id, timer.Name, _soundLibrary.DisplayName(timer.SoundId), Format(_timers.Remaining(timer)), true));
-            foreach (var timer in _timers.Timers.Where(item => item.EndsAtUtc == null))
-                _savedRows.Add(new TimerRow(timer.Id, timer.Name, _soundLibrary.DisplayName(timer.SoundId), Format(_timers.Remaining(timer)), false));
+            // Stopped timers (no end) sort first and keep their order; running ones go by end time.
+            foreach (var timer in _timers.Timers.OrderBy(item => item.EndsAtUtc))
+            {
+                var running = timer.EndsAtUtc != null;
+                (running ? _runningRows : _savedRows).Add(new TimerRow(timer.Id, timer.Name, _soundLibrary.DisplayName(timer.SoundId), Format(_timers.Remaining(timer)), running));
+            }
         }
         RunningSection.Visibility = _runningRows.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         NoSavedTimers.Visibility = _savedRows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
