@@ -364,8 +364,10 @@ public partial class EditorWindow : Window
     {
         if (_thumbnails.TryGetValue(sourcePath, out var cached))
         {
-            foreach (var row in RowsOf(sourcePath))
+            foreach (var row in _rows.Where(row => string.Equals(row.SourcePath, sourcePath, StringComparison.OrdinalIgnoreCase)))
+            {
                 row.UpdateVisuals(_pixelsPerSecond, cached);
+            }
             return;
         }
 
@@ -389,8 +391,10 @@ public partial class EditorWindow : Window
                 _thumbnails[sourcePath] = cached;
             }
 
-            foreach (var row in RowsOf(sourcePath))
+            foreach (var row in _rows.Where(row => string.Equals(row.SourcePath, sourcePath, StringComparison.OrdinalIgnoreCase)))
+            {
                 row.UpdateVisuals(_pixelsPerSecond, cached);
+            }
         }
         catch (OperationCanceledException)
         {
@@ -403,13 +407,12 @@ public partial class EditorWindow : Window
             // The gate is released before FinishThumbnailLoading runs, so rows stop showing a
             // loading state even when generation failed or was cancelled.
             _timelineThumbnailGate.Release();
-            foreach (var row in RowsOf(sourcePath))
+            foreach (var row in _rows.Where(row => string.Equals(row.SourcePath, sourcePath, StringComparison.OrdinalIgnoreCase)))
+            {
                 row.FinishThumbnailLoading();
+            }
         }
     }
-
-    private IEnumerable<IntervalRow> RowsOf(string sourcePath) =>
-        _rows.Where(row => string.Equals(row.SourcePath, sourcePath, StringComparison.OrdinalIgnoreCase));
 
     private static string TimelineThumbnailCachePath(string sourcePath)
     {
