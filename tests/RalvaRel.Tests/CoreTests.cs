@@ -35,6 +35,11 @@ public sealed class CoreTests : IDisposable
         Assert.Equal("Ctrl+P", old.PauseResumeHotkey);
         Assert.Equal(1 | 1 << 2, Assert.Single(old.MicrophoneAudioRoutes).TrackMask);
         Assert.Equal([1, 3], old.AudioTracks.Select(track => track.Number));
+        // A v9 microphone beside separated system audio keeps its own track.
+        await File.WriteAllTextAsync(path, """{"Version":9,"SeparateAudioTracks":true,"SeparateCaptureSystemAudio":true,"CaptureMicrophone":true,"MicrophoneTrackMask":5}""");
+        var separated = await service.LoadAsync();
+        Assert.True(separated.SeparateAudioTracks);
+        Assert.Equal(5, Assert.Single(separated.MicrophoneAudioRoutes).TrackMask);
 
         await File.WriteAllTextAsync(path, "{ not json");
         var broken = await service.LoadAsync();

@@ -113,12 +113,16 @@ public sealed class MediaTests : IDisposable
     }
 
     [Fact]
-    public async Task MissingCaptureIsReported()
+    public async Task MissingOrEmptyCaptureIsReported()
     {
         var service = new ReplayService(_ffmpeg, Path.Combine(_folder, "drafts"));
         var missing = Path.Combine(_folder, "missing.mp4");
         await Assert.ThrowsAsync<FileNotFoundException>(() => service.SaveCapturedReplayAsync(missing, _folder));
         await Assert.ThrowsAsync<FileNotFoundException>(() => service.CreateDraftFromCapturedFileAsync(missing, TimeSpan.FromMinutes(1)));
+        // A capture the recorder left nearly empty is refused, not waited on forever.
+        var empty = Path.Combine(_folder, "empty.mp4");
+        await File.WriteAllBytesAsync(empty, new byte[100]);
+        await Assert.ThrowsAsync<InvalidDataException>(() => service.SaveCapturedReplayAsync(empty, _folder).WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Theory]

@@ -181,9 +181,11 @@ public sealed class AppSettings
         if (loadedVersion < 9 && SeparateAudioTracks)
             MicrophoneTrackMask = 1 | (1 << (Math.Clamp(MicrophoneAudioTrack == 0 ? 2 : MicrophoneAudioTrack, 2, 6) - 1));
         // Old configurations that separated only system audio, with no routes, fall back to one
-        // combined track with system audio enabled.
+        // combined track with system audio enabled. A pre-v10 microphone counts as a route, since
+        // the migration below creates one for it.
         if (loadedVersion < 11 && SeparateAudioTracks && SeparateCaptureSystemAudio &&
-            (MicrophoneAudioRoutes?.Count ?? 0) == 0 && (ApplicationAudioRoutes?.Count ?? 0) == 0)
+            (MicrophoneAudioRoutes?.Count ?? 0) == 0 && (ApplicationAudioRoutes?.Count ?? 0) == 0 &&
+            !(loadedVersion < 10 && CaptureMicrophone))
         {
             SeparateAudioTracks = false;
             CaptureSystemAudio = true;

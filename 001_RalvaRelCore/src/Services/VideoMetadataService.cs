@@ -130,7 +130,7 @@ public sealed class VideoMetadataService
             metadata.Markers = NormalizeMarkers(metadata.Markers, actualDurationMs);
             return metadata;
         }
-        catch
+        catch (Exception exception) when (exception is not OperationCanceledException)
         {
             // Повреждённый sidecar не должен мешать воспроизведению исходного видео.
             return null;

@@ -552,8 +552,8 @@ public static class DiagnosticSmokeService
             if (!recorder.IsRecording || recorder.BufferedDuration > TimeSpan.FromMilliseconds(500))
                 throw new InvalidOperationException("Clearing an active replay buffer did not restart recording from zero.");
             // Builds enough footage for the 5 s draft minimum below. This is 8 s in gameSafe mode
-            // and 3.5 s otherwise.
-            await Task.Delay(gameSafe ? 8_000 : 3_500);
+            // and 6 s otherwise.
+            await Task.Delay(gameSafe ? 8_000 : 6_000);
             await recorder.PauseAsync();
             await recorder.RefreshAsync();
             if (!recorder.IsPaused)

@@ -142,7 +142,7 @@ internal sealed class ObsReplayEngine : IDisposable
                     StartOutput();
                     break;
                 }
-                catch (EncoderStartException exception) when (ActiveEncoder != "obs_x264")
+                catch (EncoderStartException exception) when (ActiveEncoder != EncoderCandidates(_settings.Encoder).Last().Id)
                 {
                     _nativeLog.Record(200, $"{ActiveEncoderDisplayName} could not initialize: {exception.Message}. Trying the next encoder.");
                     // The failed id stays excluded for this engine's lifetime, so CreateEncoders

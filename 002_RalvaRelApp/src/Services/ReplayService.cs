@@ -182,7 +182,8 @@ public sealed class ReplayService
 
     /// <summary>
     /// Do not probe or copy a capture file while the recorder still owns it. A file becomes eligible only
-    /// after it has a non-trivial size and the same length for two consecutive 150 ms checks.
+    /// after it has the same length for two consecutive 150 ms checks; one left under 4096 bytes is
+    /// then refused by the validation that follows.
     /// </summary>
     private static async Task WaitForCommittedFileAsync(string path, CancellationToken cancellationToken)
     {
@@ -192,7 +193,7 @@ public sealed class ReplayService
         {
             cancellationToken.ThrowIfCancellationRequested();
             var info = new FileInfo(path);
-            if (info.Exists && info.Length >= 4096 && info.Length == previousLength)
+            if (info.Exists && info.Length == previousLength)
             {
                 stableChecks++;
                 if (stableChecks >= 2)

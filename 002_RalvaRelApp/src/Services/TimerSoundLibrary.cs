@@ -69,8 +69,8 @@ public sealed class TimerSoundLibrary
         if (name.Length > 50) name = name[..50];
         var destination = Path.Combine(_customRoot, $"{id:N}__{name}.mp3");
         // The temporary name keeps the .mp3 extension because ffmpeg picks the output format from
-        // it.
-        var temporary = destination + ".partial.mp3";
+        // it, and has no "__", so neither the list nor ResolvePath takes it for a sound.
+        var temporary = Path.Combine(_customRoot, $"{id:N}.partial.mp3");
         try
         {
             var result = await Infrastructure.ProcessRunner.RunAsync(_ffmpegPath,

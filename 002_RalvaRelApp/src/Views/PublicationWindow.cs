@@ -225,6 +225,7 @@ public partial class PublicationWindow : Window
                             ? "Для YouTube нужен действующий платный или тестовый тариф."
                             : access.Channel is null
                                 ? "Подключите канал на сайте, затем вернитесь в это окно."
+                                : !access.Allowed ? "YouTube пока недоступен для этого аккаунта."
                                 : "Настройте и отправьте видео прямо здесь. Подключение канала управляется на сайте.";
         }
         catch (Exception ex)

@@ -562,7 +562,7 @@ public partial class SettingsView : UserControl
         };
         PageTitle.Text = title;
         PageSubtitle.Text = subtitle;
-        PageTitle.Text = _accountOnly ? "Аккаунт" : "Настройки";
+        PageTitle.Text = _accountOnly ? "Аккаунт" : title;
     }
 
     private void Back(object sender, RoutedEventArgs e)
@@ -823,6 +823,11 @@ public partial class SettingsView : UserControl
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
         {
+        }
+        catch (Exception exception)
+        {
+            ErrorReportService.Report("view-settings", exception);
+            System.Windows.MessageBox.Show(System.Windows.Window.GetWindow(this), exception.Message, "RalvaRel", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
         }
         finally
         {

@@ -12,7 +12,7 @@ public partial class TimersView : UserControl
 {
     private readonly ObservableCollection<TimerRow> _runningRows = new();
     private readonly ObservableCollection<TimerRow> _savedRows = new();
-    private readonly CancellationTokenSource _importCancellation = new();
+    private CancellationTokenSource _importCancellation = new();
     private ReplayTimerService? _timers;
     private TimerSoundLibrary? _soundLibrary;
     private TimerSoundService? _soundPlayer;
@@ -34,6 +34,8 @@ public partial class TimersView : UserControl
         if (_timers != null) _timers.Changed -= OnTimersChanged;
         if (_soundPlayer != null) _soundPlayer.PreviewChanged -= OnPreviewChanged;
         if (_soundPlayer != null) _soundPlayer.AlertPlaybackChanged -= OnAlertPlaybackChanged;
+        // A Detach cancelled the imports; a new source lets imports run again once attached.
+        if (_importCancellation.IsCancellationRequested) _importCancellation = new();
         _timers = timers;
         _soundLibrary = soundLibrary;
         _soundPlayer = soundPlayer;
@@ -52,8 +54,8 @@ public partial class TimersView : UserControl
         if (_soundPlayer != null) _soundPlayer.AlertPlaybackChanged -= OnAlertPlaybackChanged;
         _soundPlayer?.StopPreview();
         // Cancels any pending import so its continuation does not reload sounds after the services
-        // are cleared. The token source is created once and never renewed, so imports started
-        // after Detach are cancelled as well.
+        // are cleared. Imports started after Detach are cancelled as well, until Attach renews the
+        // token source.
         _importCancellation.Cancel();
         _timers = null;
         _soundLibrary = null;
