@@ -49,7 +49,7 @@ public sealed class AppSettings
     public List<AudioTrackDefinition> AudioTracks { get; set; } = [];
     public static IReadOnlyList<int> AudioBitrateChoices { get; } = [64, 96, 128, 160, 192, 224, 256, 288, 320];
     public int AudioBitrateKbps { get; set; } = 128;
-    public const string WasapiSystemAudioDevice = "default";
+    public const string WasapiDefaultDevice = "default";
     public string SystemAudioDevice { get; set; } = string.Empty;
     public string MicrophoneDevice { get; set; } = string.Empty;
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
@@ -204,7 +204,7 @@ public sealed class AppSettings
         // Routes are deduplicated by device id, ignoring case; a blank id counts as the default
         // device. The first route per device wins, and at most 16 are kept.
         MicrophoneAudioRoutes = (MicrophoneAudioRoutes ?? []).Where(route => route is not null)
-            .GroupBy(route => string.IsNullOrWhiteSpace(route.DeviceId) ? WasapiSystemAudioDevice : route.DeviceId.Trim(), StringComparer.OrdinalIgnoreCase)
+            .GroupBy(route => string.IsNullOrWhiteSpace(route.DeviceId) ? WasapiDefaultDevice : route.DeviceId.Trim(), StringComparer.OrdinalIgnoreCase)
             .Select(group => group.First().Normalized()).Take(16).ToList();
         // Application routes without an executable are dropped. Duplicates by executable name,
         // ignoring case, keep the first entry, and at most 16 are kept. The legacy Track number is
@@ -261,9 +261,9 @@ public sealed class AppSettings
     /// </summary>
     internal static string NormalizeEndpointId(string value)
     {
-        var isDefaultAlias = string.Equals(value, WasapiSystemAudioDevice, StringComparison.OrdinalIgnoreCase);
+        var isDefaultAlias = string.Equals(value, WasapiDefaultDevice, StringComparison.OrdinalIgnoreCase);
         var isEndpointId = value.StartsWith('{') && value.Contains("}.{", StringComparison.Ordinal);
-        return isDefaultAlias || isEndpointId ? value : WasapiSystemAudioDevice;
+        return isDefaultAlias || isEndpointId ? value : WasapiDefaultDevice;
     }
 
     /// <summary>
