@@ -55,7 +55,7 @@ public sealed class DiskService(AuthenticationService authentication)
     {
         DiskPath.Validate(entry.Key, entry.IsFolder);
         // The BB/ root folder must never be sent for deletion.
-        if (entry.Key == "BB/") throw new ArgumentException("Корень BB нельзя удалить.");
+        if (entry.Key == DiskPath.Root) throw new ArgumentException("Корень BB нельзя удалить.");
         return SendAsync<object>(() => new HttpRequestMessage(HttpMethod.Post, "api/v1/disk/delete")
         {
             Content = JsonContent.Create(new { key = entry.Key, isFolder = entry.IsFolder })
@@ -72,7 +72,7 @@ public sealed class DiskService(AuthenticationService authentication)
         var name = DiskPath.Name(Path.GetFileName(file));
         await using var source = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, true);
         var size = source.Length;
-        if (size > 15L * 1024 * 1024 * 1024) throw new InvalidOperationException("Максимальный размер одного файла — 15 ГБ.");
+        if (size > DiskPath.MaximumFileSize) throw new InvalidOperationException("Максимальный размер одного файла — 15 ГБ.");
 
         var origin = _authentication.WebsiteBaseUrl;
         UploadResponse? upload = null;

@@ -12,18 +12,18 @@ public partial class DiskDialog : Window
     /// Set once in the constructor; when true, Accept validates the typed name before closing,
     /// otherwise it closes straight away.
     /// </summary>
-    private readonly bool _folder;
-    public string FolderName => NameInput.Text;
+    private readonly bool _asksForName;
+    public string EnteredName => NameInput.Text;
 
-    public DiskDialog(string heading, string prompt, bool folder = false, string? initialName = null)
+    public DiskDialog(string heading, string prompt, bool asksForName = false, string? initialName = null)
     {
         InitializeComponent();
-        _folder = folder;
+        _asksForName = asksForName;
         (Heading.Text, Prompt.Text) = (heading, prompt);
-        AcceptButton.Content = folder
+        AcceptButton.Content = asksForName
             ? initialName == null ? "Создать" : "Переименовать"
             : "Удалить";
-        if (folder)
+        if (asksForName)
         {
             NameInput.Visibility = Visibility.Visible;
             NameInput.Text = initialName ?? "";
@@ -55,11 +55,11 @@ public partial class DiskDialog : Window
 
     private void Accept(object sender, RoutedEventArgs e)
     {
-        if (_folder)
+        if (_asksForName)
         {
             // DiskPath.Name reports a bad name by throwing ArgumentException; its message goes
             // into ErrorText and the dialog stays open so the user can correct it.
-            try { DiskPath.Name(FolderName); }
+            try { DiskPath.Name(EnteredName); }
             catch (ArgumentException ex) { ErrorText.Text = ex.Message; return; }
         }
         DialogResult = true;

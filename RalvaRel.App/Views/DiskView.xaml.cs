@@ -15,7 +15,7 @@ namespace RalvaRel.App.Views;
 public partial class DiskView : UserControl
 {
     private DiskService? _service;
-    private string _prefix = "BB/";
+    private string _prefix = DiskPath.Root;
     private CancellationToken _lifetime;
     private readonly Action<string> _openLink;
     private readonly Action<string> _copyLink;
@@ -63,7 +63,7 @@ public partial class DiskView : UserControl
             _entries = null;
             _totalCount = 0;
             FilesGrid.ItemsSource = null;
-            _prefix = "BB/";
+            _prefix = DiskPath.Root;
             SearchInput.Text = "";
             UpdateBreadcrumbs();
             DropHighlight.Visibility = Visibility.Collapsed;
@@ -86,7 +86,7 @@ public partial class DiskView : UserControl
         SearchInput.IsEnabled = _allowed && !_busy;
         FilesGrid.IsEnabled = _allowed && !_busy;
         RefreshButton.IsEnabled = _allowed && !_busy;
-        UpButton.IsEnabled = _allowed && !_busy && _prefix != "BB/";
+        UpButton.IsEnabled = _allowed && !_busy && _prefix != DiskPath.Root;
         var selected = FilesGrid.SelectedItems.Count;
         DeleteButton.Visibility = _allowed && selected > 0 ? Visibility.Visible : Visibility.Collapsed;
         DeleteButton.IsEnabled = _allowed && !_busy && selected > 0;
@@ -104,8 +104,8 @@ public partial class DiskView : UserControl
 
         // Falls back to the grid's own item count before the first successful reload, when no view
         // exists yet.
-        var visible = _entries?.IsEmpty ?? FilesGrid.Items.Count == 0;
-        var showEmpty = _allowed && visible;
+        var isEmpty = _entries?.IsEmpty ?? FilesGrid.Items.Count == 0;
+        var showEmpty = _allowed && isEmpty;
         EmptyPanel.Visibility = showEmpty ? Visibility.Visible : Visibility.Collapsed;
         var searching = SearchInput.Text.Length > 0;
         EmptyTitle.Text = _busy && _upload is null ? "Загружаем список…" : searching ? "Ничего не найдено" : "Папка пока пуста";
@@ -222,12 +222,12 @@ public partial class DiskView : UserControl
     private void UpdateBreadcrumbs()
     {
         Breadcrumbs.Children.Clear();
-        RootCrumbText.Foreground = (Brush)FindResource(_prefix == "BB/" ? "AccentBrush" : "MutedBrush");
-        var current = "BB/";
+        RootCrumbText.Foreground = (Brush)FindResource(_prefix == DiskPath.Root ? "AccentBrush" : "MutedBrush");
+        var current = DiskPath.Root;
         // Splits the part of the path after the root into crumbs, each pointing at its cumulative
         // path; for "BB/a/b/" the crumbs are "a" -> "BB/a/" and "b" -> "BB/a/b/". Empty segments
         // from the trailing slash are removed.
-        foreach (var part in _prefix["BB/".Length..].Split('/', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var part in _prefix[DiskPath.Root.Length..].Split('/', StringSplitOptions.RemoveEmptyEntries))
         {
             Breadcrumbs.Children.Add(new TextBlock { Text = "›", Foreground = (Brush)FindResource("MutedBrush"), VerticalAlignment = VerticalAlignment.Center, FontSize = 16, Margin = new Thickness(1, 0, 1, 0) });
             current += part + "/";
@@ -252,7 +252,7 @@ public partial class DiskView : UserControl
     }
 
     private async void Refresh(object sender, RoutedEventArgs e) => await ActivateAsync();
-    private async void GoRoot(object sender, RoutedEventArgs e) => await Navigate("BB/");
+    private async void GoRoot(object sender, RoutedEventArgs e) => await Navigate(DiskPath.Root);
     private async void GoUp(object sender, RoutedEventArgs e) => await Navigate(DiskPath.Parent(_prefix));
 
     private async void OpenFolder(object sender, MouseButtonEventArgs e)
@@ -343,7 +343,7 @@ public partial class DiskView : UserControl
 
         await Run(async () =>
         {
-            await _service.CreateFolderAsync(_prefix, dialog.FolderName, _lifetime);
+            await _service.CreateFolderAsync(_prefix, dialog.EnteredName, _lifetime);
             await Reload();
         });
     }
@@ -417,7 +417,7 @@ public partial class DiskView : UserControl
     private string? PromptRename(DiskEntry entry)
     {
         var dialog = new DiskDialog(entry.IsFolder ? "Переименовать папку" : "Переименовать файл", "Введите новое имя", true, entry.Name) { Owner = Window.GetWindow(this) };
-        return dialog.ShowDialog() == true ? dialog.FolderName : null;
+        return dialog.ShowDialog() == true ? dialog.EnteredName : null;
     }
 
     private async void PreviewFile(object sender, RoutedEventArgs e) => await FileLinkAction(sender, e, false, false);
@@ -483,9 +483,9 @@ public partial class DiskView : UserControl
 
     private void FilesDragOver(object sender, DragEventArgs e)
     {
-        var files = _allowed && !_busy && e.Data.GetDataPresent(DataFormats.FileDrop);
-        e.Effects = files ? DragDropEffects.Copy : DragDropEffects.None;
-        DropHighlight.Visibility = files ? Visibility.Visible : Visibility.Collapsed;
+        var canDrop = _allowed && !_busy && e.Data.GetDataPresent(DataFormats.FileDrop);
+        e.Effects = canDrop ? DragDropEffects.Copy : DragDropEffects.None;
+        DropHighlight.Visibility = canDrop ? Visibility.Visible : Visibility.Collapsed;
         e.Handled = true;
     }
 
