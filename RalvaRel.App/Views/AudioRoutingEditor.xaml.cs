@@ -56,7 +56,7 @@ public partial class AudioRoutingEditor
     /// Lowest of 1..6 with no definition, or 0 when all six exist. Callers treat 0 as "no free
     /// track".
     /// </summary>
-    internal int NextFreeTrack => Enumerable.Range(1, 6)
+    internal int NextFreeTrack => AppSettings.SeparateAudioTrackChoices
         .FirstOrDefault(number => _tracks.All(item => item.Number != number));
 
     internal void ApplyTrack(int number, string? name, IReadOnlyCollection<AudioRoutingSource> selected)
@@ -120,7 +120,7 @@ public partial class AudioRoutingEditor
         NewTrackButton.ToolTip = NextFreeTrack == 0 ? "Максимум 6 дорожек. Удалите ненужную, чтобы создать новую." : "Создать дорожку";
         // Always six cards. A number with no definition gets a null Definition, which the template
         // shows as a "create track" button.
-        AudioTracksList.ItemsSource = Enumerable.Range(1, 6).Select(number =>
+        AudioTracksList.ItemsSource = AppSettings.SeparateAudioTrackChoices.Select(number =>
         {
             var track = _tracks.FirstOrDefault(item => item.Number == number);
             return new AudioRoutingCard(number, track, _sources.Where(source => source.HasTrack(number))

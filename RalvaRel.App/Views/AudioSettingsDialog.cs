@@ -137,8 +137,7 @@ internal abstract class AudioSettingsDialog : Window
     }
 
     protected System.Windows.Controls.TextBox Input(string value) {
-        TextBox box = new() { Text = value, Style = (Style)FindResource("SettingsTextBox"), Margin = new Thickness(0, 6, 0, 15) };
-        return box;
+        return new TextBox { Text = value, Style = (Style)FindResource("SettingsTextBox"), Margin = new Thickness(0, 6, 0, 15) };
     }
 
     protected System.Windows.Controls.TextBlock Text(string value, double size = 14, bool muted = false, bool bold = false) => new() {

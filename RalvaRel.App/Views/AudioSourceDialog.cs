@@ -23,7 +23,7 @@ internal sealed class AudioSourceDialog : AudioSettingsDialog
     private readonly Func<IReadOnlyList<AudioApplicationWindow>> _listApplications;
     private readonly Func<IReadOnlyList<AudioEndpoint>> _listMicrophones;
     private readonly RoutedEventHandler _preview;
-    private readonly Func<Task> _stopPreview;
+    private readonly Func<Task>? _stopPreview;
     private readonly ListBox _applications;
     private readonly ComboBox _microphones;
     private readonly TextBox _search;
@@ -36,7 +36,7 @@ internal sealed class AudioSourceDialog : AudioSettingsDialog
     private readonly Button _listen;
     private readonly ProgressBar _level;
     private readonly System.Windows.Threading.DispatcherTimer _meter;
-    private readonly Func<double> _previewLevel;
+    private readonly Func<double>? _previewLevel;
     private MicrophoneAudioRoute? _previewRoute;
     private bool _microphoneSelected;
     internal AudioRoutingSource? Source { get; private set; }
@@ -60,8 +60,8 @@ internal sealed class AudioSourceDialog : AudioSettingsDialog
         _listApplications = AudioApplicationWindow.List;
         _listMicrophones = AudioEndpointService.ListCaptureDevices;
         _preview = preview;
-        _stopPreview = stopPreview!;
-        _previewLevel = previewLevel!;
+        _stopPreview = stopPreview;
+        _previewLevel = previewLevel;
         _fixedNumber = number;
 
         StackPanel kinds = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 14) };

@@ -222,10 +222,10 @@ public partial class SettingsView : UserControl
         if (!ReferenceEquals(_recordingHotkeyCapture, sender)) return;
         e.Handled = true;
         // With Alt held, WPF reports Key.System and puts the real key in SystemKey.
-        CaptureReplayHotkey(e.Key == Key.System ? e.SystemKey : e.Key, Keyboard.Modifiers);
+        CaptureRecordingHotkey(e.Key == Key.System ? e.SystemKey : e.Key, Keyboard.Modifiers);
     }
 
-    private void CaptureReplayHotkey(Key key, ModifierKeys modifiers)
+    private void CaptureRecordingHotkey(Key key, ModifierKeys modifiers)
     {
         var box = _recordingHotkeyCapture;
         if (box is null) return;
@@ -560,7 +560,6 @@ public partial class SettingsView : UserControl
             "account" => ("Аккаунт", "Публикация видео"),
             _ => ("Основное", "Сохранение и запуск")
         };
-        PageTitle.Text = title;
         PageSubtitle.Text = subtitle;
         PageTitle.Text = _accountOnly ? "Аккаунт" : title;
     }
@@ -846,7 +845,7 @@ public partial class SettingsView : UserControl
         // ended. A configured cloud plan that is not active is shown as expired.
         bool active = HasActiveCloudPlan(subscription);
         bool expiredCloudPlan = plan is { CloudUpload: true, IsConfigured: true } && !active;
-        var limits = !authenticated
+        var unavailableReason = !authenticated
             ? "Войдите в аккаунт"
             : plan is null
                 ? "Не удалось подтвердить тариф"
@@ -887,14 +886,14 @@ public partial class SettingsView : UserControl
                             : "Облачные лимиты тарифа ещё не настроены.";
         var storage = active
             ? $"{BuildStorageSummary(subscription!)}{(plan!.RetentionDays is { } retentionDays ? $" · хранение до {retentionDays} дней" : string.Empty)}"
-            : limits;
+            : unavailableReason;
         PlanFeaturesList.ItemsSource = new[]
         {
             new PlanFeature("Запись видео", "Сохранение записей на компьютере", true),
             new PlanFeature("Скриншоты", "Сохранение снимков на компьютере", true),
             new PlanFeature("Редактор и экспорт MP4", "Монтаж и сохранение видеофайла", true),
-            new PlanFeature("Публикация видео", active ? "Создание ссылки на видео" : limits, active),
-            new PlanFeature("Публикация скриншотов", active ? "Ссылка на снимок или подборку" : limits, active),
+            new PlanFeature("Публикация видео", active ? "Создание ссылки на видео" : unavailableReason, active),
+            new PlanFeature("Публикация скриншотов", active ? "Ссылка на снимок или подборку" : unavailableReason, active),
             new PlanFeature("Облачное хранилище", storage, active)
         };
         UpdateYouTubeAccountIdentity();
@@ -963,7 +962,7 @@ public partial class SettingsView : UserControl
         // The authentication service can raise events from a background thread. UI work is
         // marshalled to the dispatcher and skipped after unload.
         if (Dispatcher.CheckAccess()) Update();
-        else Dispatcher.BeginInvoke((Action)Update);
+        else Dispatcher.BeginInvoke(Update);
     }
 
     private static string BuildUsageSummary(RalvaRelSubscriptionState subscription)
@@ -1356,8 +1355,6 @@ public partial class SettingsView : UserControl
         }
         else
         {
-            draft.Hotkey = _capturedHotkey;
-            draft.ScreenshotHotkey = _capturedScreenshotHotkey;
             draft.SaveFolder = saveFolder;
             draft.ScreenshotFolder = screenshotFolder;
         }
@@ -1595,7 +1592,7 @@ public partial class SettingsView : UserControl
         bool connected = channel is not null;
         // The button is enabled only on an error (to retry), when a channel is connected, or when
         // publishing is fully allowed.
-        bool testing = access is { Allowed: true, Configured: true, PaidPlan: true };
+        bool canConnect = access is { Allowed: true, Configured: true, PaidPlan: true };
 
         YouTubeAccountConnectedBadge.Visibility = connected
             ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
@@ -1610,8 +1607,8 @@ public partial class SettingsView : UserControl
             ? System.Windows.Visibility.Visible
             : System.Windows.Visibility.Collapsed;
         YouTubeAccountActionButton.IsEnabled = signedIn && !_youtubeAccountRefreshing
-            && (_youtubeAccountError is not null || connected || testing);
-        YouTubeAccountSiteHint.Visibility = testing && !connected
+            && (_youtubeAccountError is not null || connected || canConnect);
+        YouTubeAccountSiteHint.Visibility = canConnect && !connected
             && !_youtubeAccountRefreshing && _youtubeAccountError is null
             ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         YouTubeAccountHintText.Text = !signedIn
