@@ -272,12 +272,10 @@ public sealed class CaptureRecorder : IAsyncDisposable
                 AddDiagnostic("Replay snapshot requested without resetting buffer.");
                 if (wasPaused)
                 {
-                    var actualSaveWindow = window;
                     // When paused, the window keeps its original new-interval measurement and only
                     // adds the time the output ran while resumed, so that tail is not counted as
                     // unsaved content.
-                    actualSaveWindow = actualSaveWindow with { TrailingDuration = engine.RecordedDuration - requestedAt };
-                    window = actualSaveWindow;
+                    window = window with { TrailingDuration = engine.RecordedDuration - requestedAt };
                 }
                 else
                 {

@@ -90,7 +90,7 @@ internal sealed class ObsMicrophonePreview : IDisposable
     private void InitializeAudioContext()
     {
         var root = AppContext.BaseDirectory;
-        var obsModulePath = Path.Combine(root, "obs.dll");
+        var obsModulePath = Path.Combine(root, ObsNative.Library);
         if (!File.Exists(obsModulePath))
             throw new FileNotFoundException("Не найден компонент записи RalvaRel. Распакуйте portable-сборку полностью.", obsModulePath);
 
@@ -102,7 +102,7 @@ internal sealed class ObsMicrophonePreview : IDisposable
 
         var version = Marshal.PtrToStringUTF8(ObsNative.obs_get_version_string());
         // Requires an exact ordinal match on the version string.
-        if (!string.Equals(version, "32.1.2", StringComparison.Ordinal))
+        if (!string.Equals(version, ObsReplayEngine.RequiredObsVersion, StringComparison.Ordinal))
             throw new InvalidOperationException("Версия звукового движка RalvaRel не совпадает с приложением.");
         var dataRoot = Path.Combine(root, "data");
         ObsNative.obs_add_data_path(Path.Combine(dataRoot, "libobs").Replace('\\', '/') + "/");
@@ -126,9 +126,9 @@ internal sealed class ObsMicrophonePreview : IDisposable
                 Range = ObsNative.VideoRange.Partial,
                 ScaleType = ObsNative.ScaleType.Bilinear
             };
-            var video = ObsNative.obs_reset_video(ref videoInfo);
-            if (video != 0)
-                throw new InvalidOperationException($"Не удалось запустить проверку микрофона. Код видеодвижка: {video}.");
+            var reset = ObsNative.obs_reset_video(ref videoInfo);
+            if (reset != 0)
+                throw new InvalidOperationException($"Не удалось запустить проверку микрофона. Код видеодвижка: {reset}.");
         }
         finally
         {
@@ -150,7 +150,7 @@ internal sealed class ObsMicrophonePreview : IDisposable
         ObsNative.obs_post_load_modules();
     }
 
-    private unsafe void AddNoiseSuppression()
+    private void AddNoiseSuppression()
     {
         var available = false;
         var index = 0UL;
@@ -176,7 +176,7 @@ internal sealed class ObsMicrophonePreview : IDisposable
             {
                 ObsNative.obs_source_filter_add(_source, filter);
                 // The source is new, so exactly one filter is expected after adding.
-                if ((int)ObsNative.obs_source_filter_count(_source) != 1)
+                if (ObsNative.obs_source_filter_count(_source) != 1)
                     throw new InvalidOperationException("Не удалось применить шумоподавление к микрофону.");
             }
             finally

@@ -405,7 +405,7 @@ internal sealed class ObsReplayEngine : IDisposable
     private void InitializeObs()
     {
         var baseDirectory = AppContext.BaseDirectory;
-        var obsPath = Path.Combine(baseDirectory, "obs.dll");
+        var obsPath = Path.Combine(baseDirectory, ObsNative.Library);
         if (!File.Exists(obsPath))
             throw new FileNotFoundException("Не найден компонент записи RalvaRel. Распакуйте portable-сборку полностью.", obsPath);
         _obsLibrary = NativeLibrary.Load(obsPath);
@@ -430,7 +430,7 @@ internal sealed class ObsReplayEngine : IDisposable
         ObsNative.obs_add_data_path(ToObsPath(Path.Combine(dataDirectory, "libobs")) + "/");
         // Signed MSIX payloads are intentionally read-only. Copy mutable
         // plugin support data into LocalAppData before OBS registers it.
-        var plugin64DataDirectory = ObsPluginDataCache.Prepare(dataDirectory);
+        var pluginDataDirectory = ObsPluginDataCache.Prepare(dataDirectory);
 
         // Duplication backend outputs the selected monitor's exact desktop resolution.
         var monitor = MonitorService.Resolve(_settings.MonitorDeviceName);
@@ -477,7 +477,7 @@ internal sealed class ObsReplayEngine : IDisposable
 
         ObsNative.obs_add_module_path(
             ToObsPath(Path.Combine(baseDirectory, "obs-plugins", "64bit")),
-            ToObsPath(Path.Combine(plugin64DataDirectory, "obs-plugins", "%module%")));
+            ToObsPath(Path.Combine(pluginDataDirectory, "obs-plugins", "%module%")));
         // Modules are loaded only after video and audio are reset, and the filter check runs after
         // post-load, when filter types are registered.
         ObsNative.obs_load_all_modules();
@@ -578,8 +578,7 @@ internal sealed class ObsReplayEngine : IDisposable
 
     private void UpdateDisplayCaptureHealth()
     {
-        var utcNow = DateTime.UtcNow;
-        CheckDisplayCaptureHealth(utcNow, _diagnosticSource ? null : InputDesktopService.IsReceivingInput());
+        CheckDisplayCaptureHealth(DateTime.UtcNow, _diagnosticSource ? null : InputDesktopService.IsReceivingInput());
     }
 
     private void CheckDisplayCaptureHealth(DateTime utcNow, bool? desktopReceivingInput)
@@ -599,10 +598,10 @@ internal sealed class ObsReplayEngine : IDisposable
         // An unready source is forgiven while the desktop is not receiving input, for example when
         // it is locked, and the timer restarts. The refresh retry is re-enabled only by a source
         // that actually produced frames.
-        if (((_diagnosticSource || desktopReceivingInput == false) || sourceReady))
+        if (_diagnosticSource || desktopReceivingInput == false || sourceReady)
         {
             _sourceNotReadySinceUtc = default;
-            if ((_diagnosticSource || sourceReady))
+            if (_diagnosticSource || sourceReady)
                 _displayRefreshAttempted = false;
             return;
         }
@@ -638,7 +637,7 @@ internal sealed class ObsReplayEngine : IDisposable
         // OBS only performs its rare monitor-ID fallback scan when
         // capturing the primary display. Resolve the selected monitor to
         // OBS's stable DISPLAY ID, irrespective of Windows' current GDI
-        // primary-surface origin, before creating DuplicationOutput.
+        // primary-surface origin, before creating the IDXGIOutputDuplication.
         var monitor = MonitorService.Resolve(_settings.MonitorDeviceName);
         ObsNative.obs_data_set_int(settings, "method", CaptureMethodDxgi);
         ObsNative.obs_data_set_string(settings, "monitor_id", monitor.DeviceName);
@@ -733,7 +732,7 @@ internal sealed class ObsReplayEngine : IDisposable
         }
     }
 
-    private static unsafe void EnsureApplicationAudioCaptureAvailable()
+    private static void EnsureApplicationAudioCaptureAvailable()
     {
         if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 19041))
             throw new InvalidOperationException("Запись звука отдельных приложений требует Windows 10 версии 2004 или новее.");
@@ -749,7 +748,7 @@ internal sealed class ObsReplayEngine : IDisposable
         throw new InvalidOperationException("Захват звука приложений недоступен. Переустановите RalvaRel.");
     }
 
-    private static unsafe void EnsureNoiseSuppressionFilterAvailable()
+    private static void EnsureNoiseSuppressionFilterAvailable()
     {
         var index = UIntPtr.Zero;
         while (ObsNative.obs_enum_filter_types(index, out var identifierPointer))
@@ -782,7 +781,7 @@ internal sealed class ObsReplayEngine : IDisposable
                 // Zero or two installed filters therefore means the intended
                 // operation did not succeed and the recording must fail closed.
                 ObsNative.obs_source_filter_add(microphone, filter);
-                if ((nint)ObsNative.obs_source_filter_count(microphone) != 1)
+                if (ObsNative.obs_source_filter_count(microphone) != 1)
                     throw new InvalidOperationException("Не удалось применить шумоподавление к микрофону.");
             }
             finally
@@ -942,8 +941,8 @@ internal sealed class ObsReplayEngine : IDisposable
         try
         {
             var value = Marshal.PtrToStructure<ObsNative.EncoderPacket>(packet);
-            // Only video keyframes are marked, presumably so the statistics can measure duration
-            // from a point where decoding can start.
+            // Only video keyframes are marked, because the statistics trim whole keyframe groups so
+            // the counted buffer always starts where decoding can start.
             _buffer.Add(checked((long)value.Size), value.DtsMicroseconds, value.Type == 1 && value.Keyframe);
             if (value.Type == 1 && value.Size != 0)
                 Interlocked.Increment(ref _encodedVideoPackets);
