@@ -109,7 +109,7 @@ public partial class App : Application
         };
 
         using var startupCancellation = new CancellationTokenSource();
-        void cancelStartup(object? source, EventArgs exitArgs)
+        void cancelStartup(object? source, EventArgs e)
         {
             startupCancellation.Cancel();
         }
@@ -216,7 +216,7 @@ public partial class App : Application
             }
             // The bundled tools are checked after sign-in, so an incomplete package still reaches
             // this message instead of a crash later.
-            if (!CaptureRecorder.RuntimeIsPresent(AppContext.BaseDirectory, out var captureError))
+            if (!CaptureRecorder.RuntimeIsPresent(AppContext.BaseDirectory, out _))
             {
                 MessageBox.Show("В поставке RalvaRel отсутствует компонент записи. Распакуйте portable ZIP полностью.",
                     "RalvaRel — неполная поставка", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -118,6 +118,6 @@ public sealed class AppUpdateService
         // path appended to it.
         return string.Equals(site, ProductionWebsiteUrl, StringComparison.OrdinalIgnoreCase)
             ? ProductionUpdateUrl
-            : $"{websiteBaseUrl.Trim().TrimEnd('/')}/{UpdatePath}";
+            : $"{site}/{UpdatePath}";
     }
 }

@@ -27,7 +27,7 @@ public static class HttpTransport
 public sealed class UpdateFileDownloader(bool allowPortProgression) : HttpClientFileDownloader
 {
     private const int AlternatePort = 8443;
-    private bool _alternatePort;
+    private bool _useAlternatePort;
 
     public override Task DownloadFile(string url, string targetFile, Action<int> progress, IDictionary<string, string>? headers, double timeout, CancellationToken cancelToken = default) =>
         WithPortProgressionAsync(url, async next => { await base.DownloadFile(next, targetFile, progress, headers, timeout, cancelToken); return true; });
@@ -52,11 +52,11 @@ public sealed class UpdateFileDownloader(bool allowPortProgression) : HttpClient
         var uri = new Uri(url);
         if (!allowPortProgression || uri.Scheme != Uri.UriSchemeHttps || !uri.IsDefaultPort)
             return await download(url);
-        if (!_alternatePort)
+        if (!_useAlternatePort)
         {
             // Only a failed connection moves on; an HTTP status came from the host itself.
             try { return await download(url); }
-            catch (HttpRequestException error) when (error.StatusCode is null) { _alternatePort = true; }
+            catch (HttpRequestException error) when (error.StatusCode is null) { _useAlternatePort = true; }
         }
         return await download(new UriBuilder(uri) { Port = AlternatePort }.Uri.AbsoluteUri);
     }

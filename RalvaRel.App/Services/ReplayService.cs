@@ -218,10 +218,10 @@ public sealed class ReplayService
     }
     private static string NextReplayPath(string folder)
     {
-        var basic = $"RalvaRel-{DateTime.Now:yyyy-MM-dd-HHmmss}"; var candidate = Path.Combine(folder, basic + ".mp4"); var index = 2;
+        var baseName = $"RalvaRel-{DateTime.Now:yyyy-MM-dd-HHmmss}"; var candidate = Path.Combine(folder, baseName + ".mp4"); var index = 2;
         // Appends -2, -3, … until a free name is found so saves in the same second don't overwrite
         // each other.
-        while (File.Exists(candidate)) { candidate = Path.Combine(folder, $"{basic}-{index}.mp4"); index++; }
+        while (File.Exists(candidate)) { candidate = Path.Combine(folder, $"{baseName}-{index}.mp4"); index++; }
         return candidate;
     }
     /// <summary>

@@ -7,8 +7,7 @@ using System.Text.Json;
 namespace RalvaRel.App.Services;
 
 /// <summary>
-/// Immutable record with value equality; PollInterval units are not fixed here, so callers must
-/// agree on them.
+/// PollInterval is in seconds.
 /// </summary>
 public sealed record DeviceAuthorization(
     string RequestId,

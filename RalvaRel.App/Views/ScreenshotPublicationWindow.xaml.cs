@@ -21,7 +21,7 @@ private async Task PublishAsync(){
  // effect only once it returns, before any upload starts.
  try{await _authentication.EnsureInteractiveAuthenticationAsync(this);_operation.Token.ThrowIfCancellationRequested();IProgress<ScreenshotUploadProgress> progress=new Progress<ScreenshotUploadProgress>(UpdateProgress);var service=new ScreenshotWebsiteUploadService(_authentication);var result=await service.UploadAsync(_paths,_note,progress,_operation.Token);PublishedUrl=result.Url;ShowResult();}
  catch(OperationCanceledException)when(_operation.IsCancellationRequested){ShowError("Публикация отменена. Если отправка уже завершилась, проверьте раздел «Мои материалы».");}
- catch(Exception exception){ErrorReportService.Report("view-screenshotpublication",exception,null,null);_reportError(exception);ShowError(FriendlyError(exception));}
+ catch(Exception exception){ErrorReportService.Report("view-screenshotpublication",exception);_reportError(exception);ShowError(FriendlyError(exception));}
  finally{_busy=false;_operation?.Dispose();_operation=null;}
 }
 /// <summary>
@@ -45,7 +45,7 @@ private void OpenLibrary(object sender,RoutedEventArgs e){OpenUrl("https://ralva
 /// <summary>
 /// A null URL does nothing. UseShellExecute lets the shell open the URL in the default browser.
 /// </summary>
-private void OpenUrl(string? url){if(url is null)return;try{Process.Start(new ProcessStartInfo(url){UseShellExecute=true});}catch(Exception exception){ErrorReportService.Report("view-screenshotpublication",exception,null,null);_reportError(exception);ResultStatusText.Text="Не удалось открыть браузер. Ссылка доступна в поле выше.";ResultStatusText.Foreground=(Brush)FindResource("WarningBrush");}}
+private void OpenUrl(string? url){if(url is null)return;try{Process.Start(new ProcessStartInfo(url){UseShellExecute=true});}catch(Exception exception){ErrorReportService.Report("view-screenshotpublication",exception);_reportError(exception);ResultStatusText.Text="Не удалось открыть браузер. Ссылка доступна в поле выше.";ResultStatusText.Foreground=(Brush)FindResource("WarningBrush");}}
 /// <summary>
 /// Below 1 MiB it shows whole kilobytes, e.g. 524288 gives "512 КБ"; from there on one decimal of
 /// megabytes, e.g. 3670016 gives "3.5 МБ" or "3,5 МБ" depending on culture.
