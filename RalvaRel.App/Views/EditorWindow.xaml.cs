@@ -12,7 +12,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Microsoft.Win32;
 using RalvaRel.App.Infrastructure;
 using RalvaRel.App.Services;
 using RalvaRel.Core.Models;

@@ -5,15 +5,11 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 using System.Windows.Threading;
-using Microsoft.Win32;
 using RalvaRel.App.Infrastructure;
-using RalvaRel.App.Services;
 using RalvaRel.Core.Models;
 using RalvaRel.Core.Services;
 using WpfMediaElement = System.Windows.Controls.MediaElement;
-using WpfMediaState = System.Windows.Controls.MediaState;
 
 namespace RalvaRel.App.Views;
 
@@ -194,7 +190,7 @@ public partial class EditorWindow
         // with the user text. The text box is rewritten only when the normalized text differs, so
         // plain typing does not reset the caret.
         var markers = CurrentWebsiteTimecodes()
-            .Select(marker => new VideoEditMarker((long)marker.PositionMs, marker.Label))
+            .Select(marker => new VideoEditMarker(marker.PositionMs, marker.Label))
             .ToArray();
         var normalizedText = VideoDescription.Build(NotesTextBox.Text, markers);
         // The limit allows 20000 characters of the user's own text, on top of whatever the marker
@@ -238,15 +234,15 @@ public partial class EditorWindow
         _markerDraft = null;
     }
 
-    private void BackFive(object sender, RoutedEventArgs e) => SeekRelative(-1);
-    private void ForwardFive(object sender, RoutedEventArgs e) => SeekRelative(1);
+    private void SeekBackward(object sender, RoutedEventArgs e) => SeekRelative(-1);
+    private void SeekForward(object sender, RoutedEventArgs e) => SeekRelative(1);
 
-    private void SeekRelative(int direction) => SeekTimeline(_timelinePosition + TimeSpan.FromTicks(AdaptiveSeekStep.Ticks * direction));
+    private void SeekRelative(int direction) => SeekTimeline(_timelinePosition + TimeSpan.FromTicks(SelectedSeekStep.Ticks * direction));
 
     /// <summary>
     /// The step chosen in SeekStepBox; 5 seconds while nothing is selected.
     /// </summary>
-    private TimeSpan AdaptiveSeekStep => TimeSpan.FromSeconds(
+    private TimeSpan SelectedSeekStep => TimeSpan.FromSeconds(
         SeekStepBox.SelectedIndex >= 0 ? SeekStepSeconds[SeekStepBox.SelectedIndex] : 5);
 
     private void SeekStepChanged(object sender, SelectionChangedEventArgs e) => UpdateSeekButtonLabels();

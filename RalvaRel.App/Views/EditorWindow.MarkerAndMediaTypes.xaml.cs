@@ -1,9 +1,7 @@
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using Microsoft.Win32;
 using RalvaRel.App.ViewModels;
 using RalvaRel.Core.Models;
 

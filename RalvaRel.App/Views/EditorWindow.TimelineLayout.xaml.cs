@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using RalvaRel.App.Services;
 using System;
 using System.Collections.Generic;
@@ -14,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using WinForms = System.Windows.Forms;
 namespace RalvaRel.App.Views {
     public partial class EditorWindow : Window {
         private void TimelineMouseWheel(object sender, MouseWheelEventArgs e) {
@@ -25,25 +23,25 @@ namespace RalvaRel.App.Views {
             // before the zoom, and the scroll is restored after the zoom so that time stays at the
             // same viewport x.
             if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) {
-                double num = Math.Clamp(e.GetPosition(TimelineScroll).X, 0.0, TimelineScroll.ViewportWidth);
-                TimeSpan anchorTime = XToTimelinePosition(TimelineScroll.HorizontalOffset + num);
+                double pointerX = Math.Clamp(e.GetPosition(TimelineScroll).X, 0.0, TimelineScroll.ViewportWidth);
+                TimeSpan anchorTime = XToTimelinePosition(TimelineScroll.HorizontalOffset + pointerX);
                 // One wheel notch is 120 delta units, and each notch scales zoom by 1.22. For
                 // example, two notches give 1.22² ≈ 1.49×, and -1 notch gives ≈ 0.82×.
-                double num2 = (double)e.Delta / 120.0;
-                double num3 = Math.Pow(1.22, num2);
-                ZoomSlider.Value = Math.Clamp(ZoomSlider.Value * num3, ZoomSlider.Minimum, ZoomSlider.Maximum);
+                double notches = e.Delta / 120.0;
+                double zoomFactor = Math.Pow(1.22, notches);
+                ZoomSlider.Value = Math.Clamp(ZoomSlider.Value * zoomFactor, ZoomSlider.Minimum, ZoomSlider.Maximum);
                 // Deferred to Loaded priority so the new zoom has already resized the rows and
                 // surface. Running TimelineTimeToX right away would use the old widths.
-                base.Dispatcher.BeginInvoke((Delegate)(Action)delegate {
-                    TimelineScroll.ScrollToHorizontalOffset(TimelineTimeToX(anchorTime) - num);
-                }, DispatcherPriority.Loaded, Array.Empty<object>());
+                Dispatcher.BeginInvoke(() => {
+                    TimelineScroll.ScrollToHorizontalOffset(TimelineTimeToX(anchorTime) - pointerX);
+                }, DispatcherPriority.Loaded);
                 e.Handled = true;
             } else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) {
                 // Shift+wheel pans by 18% of the viewport, with a minimum of 90 px. For example,
                 // an 800 px viewport pans 144 px. Wheel up, a positive delta, scrolls left.
-                double num4 = Math.Max(90.0, TimelineScroll.ViewportWidth * 0.18);
-                int num5 = ((e.Delta > 0) ? (-1) : 1);
-                TimelineScroll.ScrollToHorizontalOffset(TimelineScroll.HorizontalOffset + (double)num5 * num4);
+                double panStep = Math.Max(90.0, TimelineScroll.ViewportWidth * 0.18);
+                int direction = ((e.Delta > 0) ? (-1) : 1);
+                TimelineScroll.ScrollToHorizontalOffset(TimelineScroll.HorizontalOffset + direction * panStep);
                 e.Handled = true;
             }
         }
@@ -59,11 +57,10 @@ namespace RalvaRel.App.Views {
         private void PushHistory() {
             _undo.Push(CurrentSnapshot());
             if (_undo.Count > 60) {
-                TimelineSnapshot[] array = _undo.Take(60).Reverse().ToArray();
+                TimelineSnapshot[] newest = _undo.Take(60).Reverse().ToArray();
                 _undo.Clear();
-                TimelineSnapshot[] array2 = array;
-                foreach (TimelineSnapshot item in array2) {
-                    _undo.Push(item);
+                foreach (TimelineSnapshot snapshot in newest) {
+                    _undo.Push(snapshot);
                 }
             }
         }
@@ -76,13 +73,10 @@ namespace RalvaRel.App.Views {
             _rows.Clear();
             _markers.Clear();
             _selectedMarker = null;
-            using (IEnumerator<TimelineClipState> enumerator = (from clip in clips
-                                                                where clip.Range.Duration >= TimeSpan.FromMilliseconds(80.0)
-                                                                select clip).GetEnumerator()) {
-                while (enumerator.MoveNext()) {
-                    TimelineClipState state = enumerator.Current;
-                    _rows.Add(new IntervalRow(_rows.Count + 1, state.ClipId, state.SourcePath, state.SourceDuration, state.Range));
-                }
+            foreach (TimelineClipState state in from clip in clips
+                                                where clip.Range.Duration >= TimeSpan.FromMilliseconds(80.0)
+                                                select clip) {
+                _rows.Add(new IntervalRow(_rows.Count + 1, state.ClipId, state.SourcePath, state.SourceDuration, state.Range));
             }
             ApplyVisuals();
             if (_rows.Count > 0) {
@@ -97,13 +91,10 @@ namespace RalvaRel.App.Views {
         /// </summary>
         private void ReplaceSnapshot(TimelineSnapshot snapshot, int selectedIndex = 0) {
             _rows.Clear();
-            using (IEnumerator<TimelineClipState> enumerator = (from clip in snapshot.Clips
-                                                                where clip.Range.Duration >= TimeSpan.FromMilliseconds(80.0)
-                                                                select clip).GetEnumerator()) {
-                while (enumerator.MoveNext()) {
-                    TimelineClipState state = enumerator.Current;
-                    _rows.Add(new IntervalRow(_rows.Count + 1, state.ClipId, state.SourcePath, state.SourceDuration, state.Range));
-                }
+            foreach (TimelineClipState state in from clip in snapshot.Clips
+                                                where clip.Range.Duration >= TimeSpan.FromMilliseconds(80.0)
+                                                select clip) {
+                _rows.Add(new IntervalRow(_rows.Count + 1, state.ClipId, state.SourcePath, state.SourceDuration, state.Range));
             }
             _markers.Clear();
             foreach (TimelineMarkerState marker in snapshot.Markers) {
@@ -138,8 +129,8 @@ namespace RalvaRel.App.Views {
         }
 
         private TimelineSnapshot CurrentSnapshot() {
-            IEnumerable<TimelineMarkerState> values = _markers.Select((TimelineMarker marker) => new TimelineMarkerState(marker.Id, marker.ClipId, marker.SourceTime, marker.Label));
-            return new TimelineSnapshot(CurrentClipStates(), values.ToArray());
+            IEnumerable<TimelineMarkerState> markers = _markers.Select((TimelineMarker marker) => new TimelineMarkerState(marker.Id, marker.ClipId, marker.SourceTime, marker.Label));
+            return new TimelineSnapshot(CurrentClipStates(), markers.ToArray());
         }
         private IReadOnlyList<VideoTimelineClip> CurrentClips() {
             return _rows.Select((IntervalRow row) => new VideoTimelineClip(row.SourcePath, row.SourceDuration, row.Range)).ToArray();
@@ -152,8 +143,8 @@ namespace RalvaRel.App.Views {
             List<WebsiteTimecode> list = new List<WebsiteTimecode>(_markers.Count);
             foreach (TimelineMarker marker in _markers) {
                 if (TryGetMarkerTimelinePosition(marker, out var position)) {
-                    int num = (int)Math.Clamp(Math.Round(position.TotalMilliseconds), 0.0, 2147483647.0);
-                    list.Add(new WebsiteTimecode(num, marker.Label));
+                    int positionMs = (int)Math.Clamp(Math.Round(position.TotalMilliseconds), 0.0, int.MaxValue);
+                    list.Add(new WebsiteTimecode(positionMs, marker.Label));
                 }
             }
             return (from timecode in list
@@ -209,10 +200,10 @@ namespace RalvaRel.App.Views {
             // Surface width is at least 800 px, at least the scroll viewer's width, and at least
             // the sum of row widths plus 2 px. Marker and playhead canvases are kept the same
             // width so their x coordinates line up.
-            double num = Math.Max(Math.Max(800.0, TimelineScroll?.ActualWidth ?? 0.0), _rows.Sum((IntervalRow row) => row.Width) + 2.0);
-            TimelineSurface.Width = num;
-            PlayheadCanvas.Width = num;
-            MarkerCanvas.Width = num;
+            double surfaceWidth = Math.Max(Math.Max(800.0, TimelineScroll?.ActualWidth ?? 0.0), _rows.Sum((IntervalRow row) => row.Width) + 2.0);
+            TimelineSurface.Width = surfaceWidth;
+            PlayheadCanvas.Width = surfaceWidth;
+            MarkerCanvas.Width = surfaceWidth;
             MarkerCanvas.Height = 127.0;
             DrawRuler();
             DrawMarkers();
@@ -228,7 +219,7 @@ namespace RalvaRel.App.Views {
             UpdateSeekButtonLabels();
         }
         private void UpdateSeekButtonLabels() {
-            string text = FormatSeekStep(AdaptiveSeekStep.TotalSeconds);
+            string text = FormatSeekStep(SelectedSeekStep.TotalSeconds);
             if (BackStepText != null) {
                 BackStepText.Text = "−" + text;
             }
@@ -249,36 +240,36 @@ namespace RalvaRel.App.Views {
             }
             RulerCanvas.Children.Clear();
             double totalSeconds = TotalDuration.TotalSeconds;
-            if (!(totalSeconds <= 0.0)) {
+            if (totalSeconds > 0.0) {
                 // Chooses the smallest tick interval that spaces ticks at least 75 px apart. For
                 // example, at 20 px/s that needs ≥3.75 s, so ticks fall every 5 s. Above the 600 s
                 // table value it stays at 600 s.
-                double num = 75.0 / Math.Max(1.0, _pixelsPerSecond);
-                double interval = new double[10] { 1.0, 2.0, 5.0, 10.0, 15.0, 30.0, 60.0, 120.0, 300.0, 600.0 }.FirstOrDefault((double value) => value >= num);
+                double minimumInterval = 75.0 / Math.Max(1.0, _pixelsPerSecond);
+                double interval = new double[] { 1.0, 2.0, 5.0, 10.0, 15.0, 30.0, 60.0, 120.0, 300.0, 600.0 }.FirstOrDefault((double value) => value >= minimumInterval);
                 if (interval <= 0.0) {
                     interval = 600.0;
                 }
                 // The 1 ms tolerance lets a tick land exactly at the end despite floating-point
                 // accumulation.
                 for (double s = 0.0; s <= totalSeconds + 0.001; s += interval) {
-                    double num2 = TimelineTimeToX(TimeSpan.FromSeconds(s));
-                    Line element = new Line {
-                        X1 = num2,
-                        X2 = num2,
+                    double x = TimelineTimeToX(TimeSpan.FromSeconds(s));
+                    Line tick = new Line {
+                        X1 = x,
+                        X2 = x,
                         Y1 = 16.0,
                         Y2 = 27.0,
                         Stroke = new SolidColorBrush(System.Windows.Media.Color.FromRgb(74, 83, 78)),
                         StrokeThickness = 1.0
                     };
-                    RulerCanvas.Children.Add(element);
-                    TextBlock element2 = new TextBlock {
+                    RulerCanvas.Children.Add(tick);
+                    TextBlock label = new TextBlock {
                         Text = FormatRuler(TimeSpan.FromSeconds(s)),
                         Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(126, 138, 131)),
                         FontSize = 9.0
                     };
-                    Canvas.SetLeft(element2, num2 + 4.0);
-                    Canvas.SetTop(element2, 2.0);
-                    RulerCanvas.Children.Add(element2);
+                    Canvas.SetLeft(label, x + 4.0);
+                    Canvas.SetTop(label, 2.0);
+                    RulerCanvas.Children.Add(label);
                 }
             }
         }
@@ -292,15 +283,15 @@ namespace RalvaRel.App.Views {
             // Badges are numbered by timeline order, with ties broken by label. The number shown
             // can therefore change as markers move.
             MarkerCanvas.Children.Clear();
-            (TimelineMarker, TimeSpan)[] array = _markers
+            (TimelineMarker, TimeSpan)[] placedMarkers = _markers
                 .Select((TimelineMarker marker) => TryGetMarkerTimelinePosition(marker, out var pos) ? ((TimelineMarker, TimeSpan)?)(marker, pos) : null)
                 .Where(((TimelineMarker, TimeSpan)? value) => value.HasValue)
                 .Select(((TimelineMarker, TimeSpan)? value) => value.Value)
                 .OrderBy(((TimelineMarker, TimeSpan) value) => value.Item2)
                 .ThenBy(((TimelineMarker, TimeSpan) value) => value.Item1.Label, StringComparer.CurrentCultureIgnoreCase)
                 .ToArray();
-            for (int i = 0; i < array.Length; i++) {
-                var (timelineMarker, timelinePosition) = array[i];
+            for (int i = 0; i < placedMarkers.Length; i++) {
+                var (timelineMarker, timelinePosition) = placedMarkers[i];
                 bool isSelected = timelineMarker == _selectedMarker;
                 Canvas canvas = new Canvas {
                     Width = 40.0,
@@ -309,7 +300,7 @@ namespace RalvaRel.App.Views {
                     Tag = timelineMarker,
                     ToolTip = Format(timelinePosition) + " — " + timelineMarker.Label + "\nПеретащите для изменения времени. Двойной клик — переименовать."
                 };
-                Line element = new Line {
+                Line stem = new Line {
                     X1 = 20.0,
                     X2 = 20.0,
                     Y1 = 22.0,
@@ -318,8 +309,8 @@ namespace RalvaRel.App.Views {
                     StrokeThickness = (isSelected ? 2.0 : 1.5),
                     Opacity = 0.9
                 };
-                canvas.Children.Add(element);
-                Border element2 = new Border {
+                canvas.Children.Add(stem);
+                Border badge = new Border {
                     Width = 28.0,
                     Height = 22.0,
                     Background = (isSelected ? Brushes.White : ((Brush)FindResource("WarningBrush"))),
@@ -335,8 +326,8 @@ namespace RalvaRel.App.Views {
                         VerticalAlignment = VerticalAlignment.Center
                     }
                 };
-                Canvas.SetLeft(element2, 6.0);
-                canvas.Children.Add(element2);
+                Canvas.SetLeft(badge, 6.0);
+                canvas.Children.Add(badge);
                 canvas.PreviewMouseLeftButtonDown += MarkerMouseLeftButtonDown;
                 canvas.PreviewMouseMove += MarkerMouseMove;
                 canvas.PreviewMouseLeftButtonUp += MarkerMouseLeftButtonUp;
@@ -359,25 +350,25 @@ namespace RalvaRel.App.Views {
         /// the last clip still resolves. Returns false when no clip of that id covers the time.
         /// </summary>
         private bool TryGetMarkerTimelinePosition(TimelineMarker marker, out TimeSpan position) {
-            TimeSpan timeSpan = TimeSpan.Zero;
-            (IntervalRow, TimeSpan)? value = null;
+            TimeSpan clipStart = TimeSpan.Zero;
+            (IntervalRow, TimeSpan)? endMatch = null;
             foreach (IntervalRow row in _rows) {
                 if (row.ClipId == marker.ClipId) {
                     if (marker.SourceTime >= row.Range.Start && marker.SourceTime < row.Range.End) {
-                        position = timeSpan + (marker.SourceTime - row.Range.Start);
+                        position = clipStart + (marker.SourceTime - row.Range.Start);
                         return true;
                     }
                     // Remembers the last matching clip that ends exactly at the marker time. It is
                     // used only if no clip contains the time.
                     if (marker.SourceTime == row.Range.End) {
-                        value = (row, timeSpan);
+                        endMatch = (row, clipStart);
                     }
                 }
-                timeSpan += row.Range.Duration;
+                clipStart += row.Range.Duration;
             }
-            if (value.HasValue) {
-                (IntervalRow, TimeSpan) valueOrDefault = value.GetValueOrDefault();
-                position = valueOrDefault.Item2 + valueOrDefault.Item1.Range.Duration;
+            if (endMatch.HasValue) {
+                (IntervalRow, TimeSpan) match = endMatch.GetValueOrDefault();
+                position = match.Item2 + match.Item1.Range.Duration;
                 return true;
             }
             position = TimeSpan.Zero;
@@ -388,11 +379,11 @@ namespace RalvaRel.App.Views {
         /// the selection if the selected marker was removed.
         /// </summary>
         private void PruneOrphanedMarkers() {
-            TimelineMarker[] array = (from marker in _markers
+            TimelineMarker[] orphaned = (from marker in _markers
                                       where !TryGetMarkerTimelinePosition(marker, out var _)
                                       select marker).ToArray();
-            foreach (TimelineMarker item in array) {
-                _markers.Remove(item);
+            foreach (TimelineMarker marker in orphaned) {
+                _markers.Remove(marker);
             }
             if (_selectedMarker != null && !_markers.Contains(_selectedMarker)) {
                 _selectedMarker = null;
@@ -409,30 +400,30 @@ namespace RalvaRel.App.Views {
             if (_rows.Count == 0) {
                 return 0.0;
             }
-            TimeSpan timeSpan = position;
-            double num = 0.0;
+            TimeSpan remaining = position;
+            double clipLeft = 0.0;
             foreach (IntervalRow row in _rows) {
-                if (timeSpan <= row.Range.Duration) {
-                    return num + row.Width * Math.Clamp(timeSpan.TotalSeconds / Math.Max(0.001, row.Range.Duration.TotalSeconds), 0.0, 1.0);
+                if (remaining <= row.Range.Duration) {
+                    return clipLeft + row.Width * Math.Clamp(remaining.TotalSeconds / Math.Max(0.001, row.Range.Duration.TotalSeconds), 0.0, 1.0);
                 }
-                timeSpan -= row.Range.Duration;
-                num += row.Width;
+                remaining -= row.Range.Duration;
+                clipLeft += row.Width;
             }
-            return num;
+            return clipLeft;
         }
         /// <summary>
         /// Inverse of TimelineTimeToX. Negative x is treated as 0, and x past the last clip gives
         /// TotalDuration. The 1 px floor on width keeps a zero-width row from dividing by zero.
         /// </summary>
         private TimeSpan XToTimelinePosition(double x) {
-            double num = Math.Max(0.0, x);
-            TimeSpan zero = TimeSpan.Zero;
+            double remainingX = Math.Max(0.0, x);
+            TimeSpan clipStart = TimeSpan.Zero;
             foreach (IntervalRow row in _rows) {
-                if (num <= row.Width) {
-                    return zero + TimeSpan.FromSeconds(row.Range.Duration.TotalSeconds * num / Math.Max(1.0, row.Width));
+                if (remainingX <= row.Width) {
+                    return clipStart + TimeSpan.FromSeconds(row.Range.Duration.TotalSeconds * remainingX / Math.Max(1.0, row.Width));
                 }
-                num -= row.Width;
-                zero += row.Range.Duration;
+                remainingX -= row.Width;
+                clipStart += row.Range.Duration;
             }
             return TotalDuration;
         }
@@ -440,11 +431,11 @@ namespace RalvaRel.App.Views {
             if (PlayheadLine == null) {
                 return;
             }
-            double num = TimelineTimeToX(_timelinePosition);
+            double x = TimelineTimeToX(_timelinePosition);
             // Offsets centre the 2 px line, 11 px head and 24 px hit area on the playhead x.
-            Canvas.SetLeft(PlayheadLine, num - 1.0);
-            Canvas.SetLeft(PlayheadHead, num - 5.5);
-            Canvas.SetLeft(PlayheadHitArea, num - 12.0);
+            Canvas.SetLeft(PlayheadLine, x - 1.0);
+            Canvas.SetLeft(PlayheadHead, x - 5.5);
+            Canvas.SetLeft(PlayheadHitArea, x - 12.0);
         }
         private void UpdateTimeDisplays(bool autoScroll = false) {
             if (CurrentTimeText != null) {
@@ -458,12 +449,12 @@ namespace RalvaRel.App.Views {
                 UpdatePlayhead();
                 // Auto-scroll keeps the playhead at least 35 px inside either edge of the
                 // viewport.
-                if (!(!autoScroll || TimelineScroll == null)) {
-                    double num = TimelineTimeToX(_timelinePosition);
-                    if (num < TimelineScroll.HorizontalOffset + 35.0) {
-                        TimelineScroll.ScrollToHorizontalOffset(Math.Max(0.0, num - 35.0));
-                    } else if (num > TimelineScroll.HorizontalOffset + TimelineScroll.ViewportWidth - 35.0) {
-                        TimelineScroll.ScrollToHorizontalOffset(num - TimelineScroll.ViewportWidth + 35.0);
+                if (autoScroll && TimelineScroll != null) {
+                    double playheadX = TimelineTimeToX(_timelinePosition);
+                    if (playheadX < TimelineScroll.HorizontalOffset + 35.0) {
+                        TimelineScroll.ScrollToHorizontalOffset(Math.Max(0.0, playheadX - 35.0));
+                    } else if (playheadX > TimelineScroll.HorizontalOffset + TimelineScroll.ViewportWidth - 35.0) {
+                        TimelineScroll.ScrollToHorizontalOffset(playheadX - TimelineScroll.ViewportWidth + 35.0);
                     }
                 }
             }

@@ -3,17 +3,13 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Threading;
 using Microsoft.Win32;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using RalvaRel.Core.Models;
-using RalvaRel.App.Services;
 using Velopack.Locators;
 
 namespace RalvaRel.App.Views;
@@ -148,7 +144,7 @@ public partial class EditorWindow : Window
         public string SourceName => Path.GetFileName(SourcePath);
         /// <summary>
         /// Setting Range also raises changes for the formatted Start, End and Duration texts
-        /// derived from it. Unlike the other setters, it notifies even when the value is unchanged.
+        /// derived from it. Like Width and Thumbnail, it notifies even when the value is unchanged.
         /// </summary>
         public TimelineRange Range
         {
@@ -258,7 +254,7 @@ public partial class EditorWindow : Window
         public event PropertyChangedEventHandler? PropertyChanged;
     }
 
-    private sealed partial record TimelineClipState(
+    private sealed record TimelineClipState(
         Guid ClipId,
         string SourcePath,
         TimeSpan SourceDuration,

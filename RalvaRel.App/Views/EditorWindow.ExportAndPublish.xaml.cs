@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using RalvaRel.App.Services;
 using RalvaRel.Core.Models;
-using RalvaRel.Core.Services;
 using System.Windows;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -269,9 +268,8 @@ public partial class EditorWindow : Window
         string notes,
         IReadOnlyList<WebsiteTimecode> timecodes)
     {
-        // Positions are truncated to whole milliseconds. For example, 1234.9 becomes 1234.
         var markers = timecodes
-            .Select(timecode => new VideoEditMarker((long)timecode.PositionMs, timecode.Label))
+            .Select(timecode => new VideoEditMarker(timecode.PositionMs, timecode.Label))
             .ToArray();
         // Metadata failures are only reported. The MP4 is already saved and stays, so the export
         // still counts as successful.
