@@ -1,5 +1,4 @@
 using Velopack;
-using Velopack.Locators;
 using Velopack.Sources;
 
 namespace RalvaRel.App.Services;

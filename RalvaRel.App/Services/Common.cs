@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -7,7 +6,6 @@ using Microsoft.Win32;
 using RalvaRel.App.Infrastructure;
 using RalvaRel.Core.Models;
 using RalvaRel.Core.Services;
-using Velopack;
 using Velopack.Sources;
 
 namespace RalvaRel.App.Services;

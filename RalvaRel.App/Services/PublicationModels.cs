@@ -1,4 +1,3 @@
-using RalvaRel.Core;
 
 namespace RalvaRel.App.Services;
 

@@ -1,4 +1,3 @@
-using RalvaRel.App;
 using RalvaRel.App.Services;
 using RalvaRel.Core.Models;
 using System;
@@ -8,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace RalvaRel.App.Views;
 

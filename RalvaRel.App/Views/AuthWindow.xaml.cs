@@ -1,6 +1,5 @@
 using RalvaRel.App.Infrastructure;
 using RalvaRel.App.Services;
-using RalvaRel.Core.Models;
 using System;
 using System.Diagnostics;
 using System.Net.Http;

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Threading;
 using RalvaRel.App.Infrastructure;
 using RalvaRel.App.Services;

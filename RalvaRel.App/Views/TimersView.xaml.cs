@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using RalvaRel.App.Services;
-using RalvaRel.Core.Models;
 using RalvaRel.Core.Services;
 
 namespace RalvaRel.App.Views;
