@@ -109,7 +109,7 @@ public partial class App : Application
         };
 
         using var startupCancellation = new CancellationTokenSource();
-        void cancelStartup(object? source, EventArgs e)
+        void cancelStartup(object? source, EventArgs args)
         {
             startupCancellation.Cancel();
         }
