@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using RalvaRel.Core.Services;
 
 namespace RalvaRel.App.Services;
 
@@ -60,7 +61,7 @@ public sealed class DiskAccessGate
             // The result is published only if no invalidation happened during the await. Access
             // also requires the root to be exactly "BB/".
             if (revision == _revision && !token.IsCancellationRequested)
-                Publish(!timeout.IsCancellationRequested && access.Allowed && access.Root == "BB/");
+                Publish(!timeout.IsCancellationRequested && access.Allowed && access.Root == DiskPath.Root);
         }
         catch { if (revision == _revision) Publish(false); }
         finally { _checking = false; if (revision == _revision) _nextCheck = DateTimeOffset.UtcNow.AddSeconds(30); }
